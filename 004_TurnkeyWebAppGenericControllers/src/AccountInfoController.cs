@@ -1,0 +1,9 @@
+using StreamingAppGenericAPIAndControllers;
+
+namespace TurnkeyWebAppGeneric.Controllers
+{
+    public class AccountInfoController : AccountInfoController_Base
+    {
+    }
+
+}

@@ -1,0 +1,8 @@
+using StreamingAppGenericAPIAndControllers;
+
+namespace TurnkeyWebAppGeneric.Controllers
+{
+    public class OpenModalController : OpenModalController_Base
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace TurnkeyWebAppGeneric.Controllers
+{
+    public class TurnkeyRestController : StreamingAppGenericAPIAndControllers.TurnkeyRestControllerBase
+    {
+    }
+}
