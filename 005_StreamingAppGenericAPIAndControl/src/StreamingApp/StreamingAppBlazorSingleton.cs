@@ -4,20 +4,15 @@ using System.Text;
 using Eco.Persistence;
 using Eco.CSSGridLayout;
 using Eco.Handles;
-using Eco.ModelLayer.Modules;
 using Eco.ObjectRepresentation;
-using Eco.Services.Authentication;
 using Eco.Services;
 using Eco.ViewModel.Runtime;
 using MDriven.MVC.Core;
 using Eco.MVC;
 using EcoSpaceGenericx;
-using ModelLayer;
 using Eco.ModelLayer;
 using System.Security.Claims;
 using Eco.ViewModel;
-using MDriven.LinqExtender;
-using Eco.Services.TurnKeyCommon;
 
 namespace StreamingApp
 {

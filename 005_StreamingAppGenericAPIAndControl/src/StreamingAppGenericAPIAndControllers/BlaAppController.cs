@@ -5,10 +5,7 @@
 
 using System;
 using System.ComponentModel.DataAnnotations;
-using Eco.Gui;
 using Eco.MVC;
-using Eco.MVC.Validation;
-using EcoComponents.EcoBlazorApp;
 using Microsoft.AspNetCore.Mvc;
 using StreamingApp;
 
@@ -28,7 +25,7 @@ namespace StreamingAppGenericAPIAndControllers
 		/// </summary>
 		static BlaAppController()
 		{
-			CallThisEarlyInTheAppToMakeSureTheEventsNeededForCodeDressAreSet();
+			TurnkeyController_Base.CallThisEarlyInTheAppToMakeSureTheEventsNeededForCodeDressAreSet();
 		}
 
 		public BlaAppController(MDriven.ASPNETIdentity.SysUserManager userManager, Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache, Microsoft.AspNetCore.Hosting.IWebHostEnvironment env, StreamingAppScopedService streamingAppScopedService) : base(userManager, memoryCache, env)
@@ -80,7 +77,7 @@ namespace StreamingAppGenericAPIAndControllers
 			viewBag.HidePasswordLogin = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HidePasswordLogin;
 			viewBag.HideExternalLogin = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HideExternalLogin;
 			viewBag.HideRegistration = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HideRegistration;
-			viewBag.UserPresentation = GetUserPresentation(es, user);
+			viewBag.UserPresentation = TurnkeyController_Base.GetUserPresentation(es, user);
 			viewBag.Version = "7.2.0.16750";
 		}
 	}

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Hosting;
 using System.Collections.Generic;
 using System.Web;
-using Eco.Application.Common.Web;
 
 namespace StreamingAppGenericAPIAndControllers
 {

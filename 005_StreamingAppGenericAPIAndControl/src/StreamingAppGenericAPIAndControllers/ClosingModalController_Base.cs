@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Hosting;
 using System;
 using System.Web;
 using TurnkeyInterfaces;
-using Eco.Application.Common.Web;
 using StreamingApp;
 
 namespace StreamingAppGenericAPIAndControllers

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Hosting;
 using System.Web;
 using TurnkeyInterfaces;
-using Eco.Application.Common.Web;
 using StreamingApp;
 
 namespace StreamingAppGenericAPIAndControllers

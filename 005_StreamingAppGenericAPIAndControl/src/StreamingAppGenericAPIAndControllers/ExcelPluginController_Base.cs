@@ -1,6 +1,5 @@
 using AppCompleteGenericCommon;
 using Eco.MVC;
-using Eco.MVC.UnsavedObjectStateHandler;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -10,7 +9,6 @@ using System.Net.Http;
 using MDriven.ASPNETIdentity;
 using StreamingApp;
 using Eco.Support;
-using IDongle;
 using System.Threading.Tasks;
 
 namespace StreamingAppGenericAPIAndControllers

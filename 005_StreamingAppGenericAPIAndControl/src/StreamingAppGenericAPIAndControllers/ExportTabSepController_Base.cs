@@ -1,5 +1,4 @@
 using Eco.MVC;
-using Eco.MVC.UnsavedObjectStateHandler;
 using Microsoft.Extensions.Caching.Memory;
 using System;
 using System.Net.Http;

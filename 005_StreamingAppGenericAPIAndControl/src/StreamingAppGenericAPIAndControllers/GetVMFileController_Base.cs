@@ -6,7 +6,6 @@ using MDriven.ASPNETIdentity;
 using StreamingApp;
 using TurnkeyInterfaces;
 using System.IO;
-using Eco.Gui;
 using Eco.Support;
 
 namespace StreamingAppGenericAPIAndControllers

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using StreamingAppGenericAPIAndControllers;
-using MDriven.Handles.proc;
 using Newtonsoft.Json;
 using MDriven.ASPNETIdentity.core;
 using log4net;

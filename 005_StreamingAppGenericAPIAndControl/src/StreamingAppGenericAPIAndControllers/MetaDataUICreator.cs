@@ -3,9 +3,7 @@ using Eco.Handles;
 using Eco.ObjectRepresentation;
 using Eco.UmlRt;
 using Eco.ViewModel.Runtime;
-using MDriven.CoreServices;
 using Eco.Services;
-using Eco.Gui;
 using System;
 
 namespace StreamingAppGenericAPIAndControllers

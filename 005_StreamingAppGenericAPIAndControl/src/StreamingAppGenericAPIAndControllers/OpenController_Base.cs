@@ -1,9 +1,7 @@
 using AppCompleteGenericCommon;
 using Eco.MVC;
-using Eco.MVC.LocalizationTranslation;
 using Eco.Services;
 using MDriven.ASPNETIdentity;
-using MDriven.Scripting;
 using Microsoft.Extensions.Caching.Memory;
 using System;
 using System.Collections.Generic;

@@ -272,13 +272,13 @@ namespace StreamingAppGenericAPIAndControllers
                     var assetstkpath = filepathname.Replace(".dummy", "_AssetsTK");
 
                     Logg("Starting Turnkey Mirroring\r\n");
-                    if (File.Exists(assetstkpath + Path.DirectorySeparatorChar +
+                    if (System.IO.File.Exists(assetstkpath + Path.DirectorySeparatorChar +
                                     "CleanAll.txt"))
                     {
                         Common.CentralLogging("Found " + assetstkpath + Path.DirectorySeparatorChar +
                                               "CleanAll.txt will try clean all assets");
                         TurnkeySettingFromFile.CleanTurnkeySiteFromAllExtras(modlrpath);
-                        File.Delete(assetstkpath + Path.DirectorySeparatorChar +
+                        System.IO.File.Delete(assetstkpath + Path.DirectorySeparatorChar +
                                     "CleanAll.txt");
                         Common.CentralLogging("Clean all assets done");
                     }
@@ -304,9 +304,9 @@ namespace StreamingAppGenericAPIAndControllers
         private static void DoExtractionLog(string log)
         {
             var fn = MapPathService.GetDataDirectory() + Path.DirectorySeparatorChar + "ExtractForExpansionInSite.log";
-            if (File.Exists(fn))
-                File.Delete(fn);
-            File.WriteAllText(fn, log);
+            if (System.IO.File.Exists(fn))
+                System.IO.File.Delete(fn);
+            System.IO.File.WriteAllText(fn, log);
 
             AllStreamingAppRuntimeInformation.UpdateLatestAssetsTkExtractionLog(log);
         }

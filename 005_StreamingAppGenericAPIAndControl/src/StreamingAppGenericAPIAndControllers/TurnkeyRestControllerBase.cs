@@ -5,7 +5,6 @@ namespace StreamingAppGenericAPIAndControllers {
 	using System.Net;
 	using System.Security.Claims;
 	using Eco.Handles;
-	using Eco.Library;
 	using Eco.ModelLayer;
 	using Eco.MVC;
 	using Eco.ObjectRepresentation;

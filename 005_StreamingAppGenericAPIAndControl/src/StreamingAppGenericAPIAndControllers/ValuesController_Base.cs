@@ -1,13 +1,10 @@
 using Eco.MVC;
-using Eco.MVC.UnsavedObjectStateHandler;
 using MDriven.ASPNETIdentity;
 using Microsoft.Extensions.Caching.Memory;
 using System.Net.Http;
 using StreamingApp;
 using TurnkeyInterfaces;
 using Eco.Support;
-using IDongle;
-using CodeDress.View;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;

@@ -1,6 +1,5 @@
 using Eco.MVC; // Microsoft.AspNetCore.Mvc.IHtmlHelper
 using Eco.ViewModel.Runtime; //IViewUICreator
-using MDriven.MVC.Core.Gridlayout; // HtmlStringHelper.MvcHtmlString
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using Eco.ModelTools;
 using Eco.ModelLayer;
 using Eco.Support;
 using Eco.ViewModel.Runtime;
 using String = System.String;
-using Eco.ViewModel.Ocl;
 
 namespace StreamingAppLogic
 {

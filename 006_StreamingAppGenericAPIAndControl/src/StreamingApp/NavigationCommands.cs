@@ -1,5 +1,4 @@
 using System;
-using MDA = MagicDrawnAngular;
 using TurnkeyInterfaces;
 using AppCompleteGeneric;
 

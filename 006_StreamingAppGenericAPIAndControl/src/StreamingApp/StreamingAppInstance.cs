@@ -1,6 +1,6 @@
 using Eco.Services;
 using MDriven.Net.Http;
-using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNetCore.SignalR.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,9 +17,7 @@ using Eco.ViewModel.Runtime;
 using Eco.Actions.Runtime;
 using Eco.Framework.Impl;
 using Eco.Framework.Impl.Frontside;
-using Eco.FrontSide.Impl.GenericsAndTemplates;
 using AppCompleteGeneric.EcoSpace;
-using Eco.MonitorPatterns.Pattern;
 using System.Xml.Linq;
 
 namespace StreamingApp
@@ -52,15 +50,16 @@ namespace StreamingApp
 
 			try	// Non essential - could be done in controller when needed - in a lazily initiated
 			{
-				_Connection = new HubConnection(AppCompleteGenericCommon.Common.GetApplicationServerUrl());
-				_Proxy = _Connection.CreateHubProxy("ClientPushHub");
-				_Connection.Error += (ex) => { AppCompleteGenericCommon.Common.CentralLogging("SignalR Error:", ex, true); };
-				_Connection.StateChanged += (state) => { AppCompleteGenericCommon.Common.CentralLogging("SignalR StateChange:" + state.OldState.ToString() + " to " + state.NewState.ToString()); };
+				_ConnectionUrl = AppCompleteGenericCommon.Common.GetApplicationServerUrl() + "ClientPushHub";
+				_Connection = new HubConnectionBuilder().WithUrl(_ConnectionUrl).Build();
+				_Proxy = _Connection;
+				_Connection.Closed += (ex) => { _ConnectionLastError = ex; AppCompleteGenericCommon.Common.CentralLogging("SignalR Error:", ex, true); return System.Threading.Tasks.Task.CompletedTask; };
+				_Connection.Reconnected += (id) => { AppCompleteGenericCommon.Common.CentralLogging("SignalR StateChange: Reconnecting to Connected"); return System.Threading.Tasks.Task.CompletedTask; };
 
 				// The wait is capped at 200 ms, so the connection may still be connecting when the
 				// constructor returns. Later sends go through CheckSignalRConnectionThenDo, which
 				// starts it again if it is disconnected.
-				_Connection.Start().Wait(200);
+				_Connection.StartAsync().Wait(200);
 
 			}
 			catch (Exception ex)
@@ -273,17 +272,17 @@ namespace StreamingApp
 				{
 					_clientHasThisViewOnScreen.Add(clientId, new ClientSlowPollRefreshRegistryEntry() { ClientId = clientId, LastKnownClientShownVMId = vm.Identity.ToString(), FirstSeen = DateTime.Now });
 
-					if (_Connection.State == ConnectionState.Disconnected)
+					if (_Connection.State == HubConnectionState.Disconnected)
 					{
-						_Connection.Start().ContinueWith((x) =>
+						_Connection.StartAsync().ContinueWith((x) =>
 						{
-							_Proxy.Invoke("JoinGroup", clientId, _usersessioncombo).Wait(100);
+							_Proxy.InvokeAsync("JoinGroup", clientId, _usersessioncombo).Wait(100);
 						});
 
 					}
 					else
 					{
-						_Proxy.Invoke("JoinGroup", clientId, _usersessioncombo).Wait(100);
+						_Proxy.InvokeAsync("JoinGroup", clientId, _usersessioncombo).Wait(100);
 					}
 				}
 				ClientSlowPollRefreshRegistryEntry clientregistry = _clientHasThisViewOnScreen[clientId];
@@ -297,7 +296,7 @@ namespace StreamingApp
 			if (_Connection != null)
 			{
 				return "SignalR Connection=" + _Connection.State.ToString() + " LastError="
-					+ _Connection.LastError?.ToString() + " Url:" + _Connection.Url;
+					+ _ConnectionLastError?.ToString() + " Url:" + _ConnectionUrl;
 			}
 			else
 			{
@@ -684,8 +683,8 @@ namespace StreamingApp
 			_actionToReturnEs = null;
 
 			LastAsyncErrorException = null;
-			if (_Connection != null && (_Connection.State == Microsoft.AspNet.SignalR.Client.ConnectionState.Connected || _Connection.State == Microsoft.AspNet.SignalR.Client.ConnectionState.Connecting || _Connection.State == Microsoft.AspNet.SignalR.Client.ConnectionState.Reconnecting))
-				_Connection.Stop();
+			if (_Connection != null && (_Connection.State == HubConnectionState.Connected || _Connection.State == HubConnectionState.Connecting || _Connection.State == HubConnectionState.Reconnecting))
+				_Connection.StopAsync();
 			_Connection = null;
 			_Proxy = null;
 		}
@@ -860,22 +859,22 @@ namespace StreamingApp
 			{
 				// The send waits at most 100 ms, so the caller is never held up longer than that
 				// by the push.
-				_Proxy.Invoke("AskClientToPullNowWeGotNews", _usersessioncombo).Wait(100);
+				_Proxy.InvokeAsync("AskClientToPullNowWeGotNews", _usersessioncombo).Wait(100);
 			});
 		}
 		private void AskSpecificClientToPullNowWeGotNews(string clientid)
 		{
 			CheckSignalRConnectionThenDo(() =>
 			{
-				_Proxy.Invoke("AskSpecificClientToPullNowWeGotNews", clientid).Wait(100);
+				_Proxy.InvokeAsync("AskSpecificClientToPullNowWeGotNews", clientid).Wait(100);
 			});
 		}
 		private void CheckSignalRConnectionThenDo(Action thendo)
 		{
 			if (_Connection != null)
 			{
-				if (_Connection.State == ConnectionState.Disconnected)
-					_Connection.Start().ContinueWith(x => { thendo(); });
+				if (_Connection.State == HubConnectionState.Disconnected)
+					_Connection.StartAsync().ContinueWith(x => { thendo(); });
 				else
 					thendo();
 			}
@@ -1070,7 +1069,9 @@ namespace StreamingApp
 
 		TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceWrapper _esWrapper;
 		HubConnection _Connection;
-		IHubProxy _Proxy;
+		HubConnection _Proxy;
+		string _ConnectionUrl;
+		Exception _ConnectionLastError;
 
 		private List<OnInitiateUserDownloadOfDataArgs> _generalDownloadMailbox = new List<OnInitiateUserDownloadOfDataArgs>();
 		private OpenDocumentArgs _generatedReportMailbox;

@@ -16,17 +16,10 @@ using Eco.UmlRt;
 using Eco.Subscription;
 using StreamingAppGenericAPIAndControllers;
 using System.Diagnostics;
-using AppCompleteGeneric.Model;
-using Eco.Bootstrap;
-using Eco.Metadata;
-using Eco.UmlRt.UmlTaggedValues;
-using StandardAppEcoSpace;
 using System.Xml.Linq;
 using MDriven.ASPNETIdentity;
 using System.Net;
-using AppCompleteGenericCommon.Zip;
 using Eco.Handles;
-using Eco.Modlr.ExtendedModelLayer.TypeSystemExtension;
 
 namespace StreamingApp
 {
@@ -189,7 +182,7 @@ namespace StreamingApp
                             string currentid = "$null$";
                             if (theResolvedObject != null)
                                 currentid = _es.GetExternalIdService().IdForObject(theResolvedObject);
-                            AccountControllerBase<DefaultEcoSpace, SysUserInModelImplementation>.UrlToTreatAsLocal = Common.GetApplicationServerUrl();
+                            MDriven.ASPNETIdentity.core.AccountControllerBase<DefaultEcoSpace, SysUserInModelImplementation>.UrlToTreatAsLocal = Common.GetApplicationServerUrl();
                             // The "//App#/" replacement collapses the double slash that appears
                             // when the server URL already ends in '/'.
                             string url = (Common.GetApplicationServerUrl() + "/" + Misc.GetAngularOrBlazorUrlPart(_es) + "/" + name + "/" + currentid).Replace("//App#/", "/App#/");

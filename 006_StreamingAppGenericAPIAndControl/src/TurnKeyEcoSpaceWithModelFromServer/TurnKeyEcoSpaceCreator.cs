@@ -7,21 +7,16 @@ using System.Reflection;
 using System.Threading;
 using Eco.Support;
 using Eco.Handles;
-using Eco.Services.Filters;
 using System.ComponentModel.Design;
 using Eco.MVC;
-using Eco.Versioning;
-using Eco.EcoDiffReader.Collections;
-using Eco.ExtendedModelLayer.Atypical;
 using Eco.Modlr.ModelEditor.NoUI;
-using System.Web.Configuration;
 using System.Security.Principal;
 using StreamingApp;
 using Eco.Logging;
 using System.Diagnostics;
 using Modlr.Logic.NoUI;
 using AppCompleteGenericCommon;
-using StreamingAppGenericAPIAndControllers.ViewOverrideLogic;
+using static StreamingAppGenericAPIAndControllers.ViewOverrideLogic;
 
 namespace TurnKeyEcoSpaceWithModelFromServer
 {

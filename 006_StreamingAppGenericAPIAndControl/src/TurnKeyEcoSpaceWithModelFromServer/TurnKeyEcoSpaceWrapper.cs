@@ -30,6 +30,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 		private static DateTime _ExternalAssemblyLastLoadTry;
 		private static Eco.Services.IExternalLateBoundService _IExternalLateBoundService;
 		private string _purchaseenv = "https://portal.example";
+		public static Func<Eco.ObjectRepresentation.IObject, string, string> ImplementationOfPasswordHashing_HashPassword;
+		public static Func<Eco.ObjectRepresentation.IObject, string, string, int> ImplementationOfPasswordHashing_VerifyHashedPassword;
 		
 /// This is the model instance encapsulated here - wrapped by this - with this special wrapper
 		public Eco.Handles.DefaultEcoSpace EcoSpace {
@@ -248,8 +250,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 					
 					var _httpClient = new System.Net.Http.HttpClient();
 					var formcontent=new System.Net.Http.MultipartFormDataContent("--BOUNDARY");
-					string vIOGuidReference=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
-					string vLocalGuidId=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
+					string vIOGuidReference=TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
+					string vLocalGuidId=TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
 					string vpwd="=";
 					string vSecurityStamp = Eco.Support.MDrivenEncrypt.EncryptString(vIOGuidReference,vLocalGuidId + vpwd + DateTime.UtcNow.ToUniversalTime().ToString());
 					var pGuid=((Eco.ObjectRepresentation.IFeatured)theobject).Properties["Guid"];
@@ -272,8 +274,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 						return true;
 					}
 				} else if (method.Name=="GetSecurityStamp") {
-					var vIOGuidReference=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
-					string vLocalGuidId=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
+					var vIOGuidReference=TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
+					string vLocalGuidId=TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
 					string vpwd="=";
 					result=Eco.Services.EcoServiceHelper.GetVariableFactoryService(theobject.ServiceProvider).CreateConstant(Eco.Support.MDrivenEncrypt.EncryptString(vIOGuidReference,vLocalGuidId + vpwd + DateTime.UtcNow.ToUniversalTime().ToString()));
 					return true;
@@ -283,8 +285,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 					var guid=((Eco.ObjectRepresentation.IElement)pGuid).GetValue<Object>();
 					string vguid=guid.ToString();
 					
-					var vIOGuidReference=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
-					string vLocalGuidId=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
+					var vIOGuidReference=TurnkeySettingFromFile.TurnKeySetting_SharedSecret;
+					string vLocalGuidId=TurnkeySettingFromFile.TurnKeySetting_PortalGuid;
 					string vpwd="=";
 					string vSecurityStamp1 = Eco.Support.MDrivenEncrypt.EncryptString(vIOGuidReference,vLocalGuidId + vpwd + DateTime.UtcNow.ToUniversalTime().ToString());
 					string vSecurityStamp = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(vSecurityStamp1));
@@ -447,8 +449,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 			string webapiurl=AppCompleteGenericCommon.Common.GetMDrivenServerUrl()+"api/ServiceAdmin_WebApi/";
 			mdrivenserverhttpclient.BaseAddress=new Uri(webapiurl);
 			var m=new MDriven.WebApi.Client.Login_Args();
-			m.User=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_MDrivenServerUser;
-			m.Password=TurnkeyInterfaces.TurnkeySettingFromFile.TurnKeySetting_MDrivenServerPWD;
+			m.User=TurnkeySettingFromFile.TurnKeySetting_MDrivenServerUser;
+			m.Password=TurnkeySettingFromFile.TurnKeySetting_MDrivenServerPWD;
 			var res=MDriven.WebApi.Client.WEBAPIProxy.GenericSend(mdrivenserverhttpclient,"Login",m,typeof(MDriven.WebApi.Client.Login_Result)) as MDriven.WebApi.Client.Login_Result;
 			if (res.Result!="ok") throw new Exception("Login failed - check url and credentials");
 			return mdrivenserverhttpclient;
@@ -705,16 +707,16 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 						Margin = 2
 					};
 				}
-				var writer = new ZXing.Presentation.BarcodeWriter 
+				var writer = new ZXing.BarcodeWriterPixelData 
 				{ 
 					Format = barcodeformat,
 					Options = encodeOptions
 				};
-				System.Windows.Media.Imaging.WriteableBitmap bitmap = writer.Write(textvalue);
+				ZXing.Rendering.PixelData bitmap = writer.Write(textvalue);
 				using (System.IO.MemoryStream memStream = new System.IO.MemoryStream()) {
-					System.Windows.Media.Imaging.PngBitmapEncoder encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-					encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)bitmap.Clone()));
-					encoder.Save(memStream);
+					using var skbitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(bitmap.Width, bitmap.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Unpremul));
+					System.Runtime.InteropServices.Marshal.Copy(bitmap.Pixels, 0, skbitmap.GetPixels(), bitmap.Pixels.Length);
+					skbitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).SaveTo(memStream);
 					result=Eco.Services.EcoServiceHelper.GetVariableFactoryService(sp).CreateConstant(memStream.ToArray());
 					wasok=true;
 				}

@@ -1,5 +1,5 @@
 using System;
-using Eco.Handles.DefaultEcoSpace;
+using static Eco.Handles.DefaultEcoSpace;
 using Eco.Services;
 
 namespace TurnKeyEcoSpaceWithModelFromServer
