@@ -49,6 +49,8 @@ namespace Eco.Handles
                     if (!AllowDeactivateDirty && Cache.DirtyObjects().Any())
                         throw new InvalidOperationException("The space has unsaved changes");
                     Cache.Clear();
+                    (GetEcoService<IUndoService>() as Eco.Services.Impl.UndoServiceImpl)?.Clear();
+                    (GetEcoService<IDirtyListForContextService>() as Eco.Services.Impl.DirtyListForContextServiceImpl)?.Clear();
                 }
                 _active = value;
             }
@@ -268,8 +270,9 @@ namespace Eco.Handles
         public void SetAttribute(EcoObject o, IStructuralFeature feature, object value)
         {
             EnsureLoaded(o);
-            o.Attributes.TryGetValue(feature.Name, out var old);
-            if (Equals(old, value) && (old != null || o.Attributes.ContainsKey(feature.Name)))
+            if (!o.Attributes.TryGetValue(feature.Name, out var old))
+                old = EcoObject.DefaultFor(feature);
+            if (Equals(old, value))
                 return;
             Undo?.Record(new Eco.Services.Impl.UndoChange { Object = o, Kind = Eco.Services.Impl.UndoChangeKind.Attribute, Member = feature.Name, Old = old, New = value });
             o.Attributes[feature.Name] = value;

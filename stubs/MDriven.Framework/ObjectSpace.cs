@@ -418,7 +418,7 @@ namespace Eco.ObjectRepresentation
             return Attributes.TryGetValue(feature.Name, out var v) ? v : DefaultFor(feature);
         }
 
-        static object DefaultFor(IStructuralFeature feature)
+        internal static object DefaultFor(IStructuralFeature feature)
         {
             var t = feature.Type_?.ObjectType;
             if (t == null || !t.IsValueType || Nullable.GetUnderlyingType(t) != null) return null;

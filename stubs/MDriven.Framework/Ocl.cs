@@ -596,9 +596,13 @@ namespace Eco.Ocl
 
         IElement Run(IElement root, string expression, IExternalVariableList variables, bool action)
         {
-            var result = Compile(expression)(new Scope { Self = root, Variables = variables, Action = action });
-            return AsElement(result);
+            var result = EvaluateBound(root, expression, variables, action);
+            return result is IProperty p && p.AsObject is IObject o ? o : result;
         }
+
+        /// <summary>As Evaluate, but a member path ending in a single object stays bound to its member, so it can be set.</summary>
+        public IElement EvaluateBound(IElement root, string expression, IExternalVariableList variables, bool action) =>
+            AsElement(Compile(expression)(new Scope { Self = root, Variables = variables, Action = action }));
 
         /// <summary>Objects, lists and bound members come back as they are; other values as constants.</summary>
         internal IElement AsElement(object result)

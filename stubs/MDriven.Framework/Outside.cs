@@ -24,6 +24,28 @@ namespace MDriven.Net.Http
         void GetAllIsWellInfoSentByServer(out string usersessioncombo, out int versionid, out DateTime lastsent, out DateTime lastevolved);
     }
 
+    /// <summary>
+    /// What the model server tells a server-mode space: the data version of the slot's store (a save anywhere
+    /// raises it), that the server is alive, and when the model it serves last changed (an evolve).
+    /// </summary>
+    public class RealtimeStateSubscriberServiceImpl : IRealtimeStateSubscriberService
+    {
+        readonly Eco.Persistence.ObjectStore _store;
+        readonly Func<DateTime> _modelTime;
+        public RealtimeStateSubscriberServiceImpl(Eco.Persistence.ObjectStore store, Func<DateTime> modelTime)
+        {
+            _store = store;
+            _modelTime = modelTime;
+        }
+        public void GetAllIsWellInfoSentByServer(out string usersessioncombo, out int versionid, out DateTime lastsent, out DateTime lastevolved)
+        {
+            usersessioncombo = "";
+            lock (_store.Lock) versionid = (int)_store.Version;
+            lastsent = DateTime.Now;
+            lastevolved = _modelTime();
+        }
+    }
+
     public class InfoToDecernIfWeNeedNewAccessToken
     {
         public bool GotUnauthorized { get; set; }

@@ -181,7 +181,10 @@ namespace EcoSpaceGenericx
         public static DefaultEcoSpace Borrow(string checksum, Func<byte[]> getModlrFile, string codeDressOverridePath, string dataDirectory, string[] codeDressAssemblies)
         {
             var model = ModelFor(checksum, getModlrFile);
-            return Take(model, 0, () => AppCompleteGeneric.ACApplication.LatestChecksumOnServer("A0") ?? checksum);
+            var es = Take(model, 0, () => AppCompleteGeneric.ACApplication.LatestChecksumOnServer("A0") ?? checksum);
+            if (!MDriven.Net.Http.RealtimeStateSubscriberService.SkipSignalR)
+                es.RegisterEcoService<MDriven.Net.Http.IRealtimeStateSubscriberService>(new MDriven.Net.Http.RealtimeStateSubscriberServiceImpl(es.Cache.Store, () => File.GetLastWriteTime(AppCompleteGeneric.ACApplication.FileFor("A0"))));
+            return es;
         }
 
         /// <summary>

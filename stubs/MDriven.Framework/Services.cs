@@ -396,6 +396,15 @@ namespace Eco.Services.Impl
             }
         }
 
+        internal void Clear()
+        {
+            lock (_lists)
+            {
+                _lists.Clear();
+                _stack.Clear();
+            }
+        }
+
         internal void Touch(EcoObject o)
         {
             lock (_lists)
@@ -450,6 +459,12 @@ namespace Eco.Services.Impl
         public IUndoBlockList UndoList => _undo;
         public IUndoBlockList RedoList => _redo;
         public void StartUndoBlock(string name) => _undo.Blocks.Add(new UndoBlock(name));
+
+        internal void Clear()
+        {
+            _undo.Blocks.Clear();
+            _redo.Blocks.Clear();
+        }
         public string GetUniqueBlockName(string prefix) => prefix + "_" + (++_counter);
 
         internal void Record(UndoChange change)

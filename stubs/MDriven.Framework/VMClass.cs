@@ -357,7 +357,7 @@ namespace Eco.ViewModel.Runtime
         /// <summary>The shown object; setting it on the root also sets the view's root.</summary>
         public IElement Content
         {
-            get => _content;
+            get => Element;
             set
             {
                 _content = value;
@@ -365,7 +365,9 @@ namespace Eco.ViewModel.Runtime
             }
         }
 
-        public IElement Element => _content;
+        /// <summary>Never null: a view without an object shows an element holding nothing.</summary>
+        public IElement Element => _content ?? (_empty ??= new ValueElement(null, ViewModelClass.IClass, false));
+        IElement _empty;
 
         public string ThisAsExternalId
         {
@@ -408,7 +410,7 @@ namespace Eco.ViewModel.Runtime
             {
                 var es = VM.EcoSpace;
                 if (es == null || string.IsNullOrWhiteSpace(expression)) return null;
-                return es.Ocl.Evaluate(Element.AsIObject() ?? Element, expression, VM.Variables);
+                return ((Eco.Ocl.OclServiceImpl)es.Ocl).EvaluateBound(Element.AsIObject() ?? Element, expression, VM.Variables, false);
             };
         }
 
@@ -432,7 +434,10 @@ namespace Eco.ViewModel.Runtime
                 _members[col.Name] = m;
             }
             if (!ViewModelClass.IsRoot && !ViewModelClass.IsAdmin)
+            {
                 AddNative("vCurrent", null, vm.EcoSpace?.TypeSystem.GetClassifierByName("Boolean"), false);
+                ((VMNativeTypeAttribute)_members["vCurrent"]).Value = false;
+            }
             if (ViewModelClass.IsRoot && OwnedBy == null && !ViewModelClass.IsAdmin)
             {
                 AddAdmin("VM_Variables", vm, c => { foreach (var v in vm.Variables.Where(v => v.Name != "selfVM")) { var name = v.Name; c.AddNative(name, () => vm.GetOclVariableValueFromName(name), null, false); } });

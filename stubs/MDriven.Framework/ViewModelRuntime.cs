@@ -154,11 +154,12 @@ namespace Eco.ViewModel.Runtime
                     yield return new ActionInViewModel(col.Action, vm != null && vm.IsEnabled(col.Action, context), ActionRenderPositionEnum.Default);
                 var rt = vm?.EcoSpace == null ? null : ViewModelDefinitionsInApplication.GetActionsRuntime(vm.EcoSpace.GetType());
                 if (rt == null) yield break;
+                var shownByColumn = new HashSet<AbstractActionRuntime>(Columns.Where(c => c.IsAction).Select(c => c.Action.ResolvedAction()));
                 if (IClass != null)
-                    foreach (var ca in rt.ClassActions.Where(a => IClass.ConformsTo(vm.EcoSpace.TypeSystem.GetClassifierByName(a.ClassName))))
+                    foreach (var ca in rt.ClassActions.Where(a => !shownByColumn.Contains(a) && IClass.ConformsTo(vm.EcoSpace.TypeSystem.GetClassifierByName(a.ClassName))))
                         yield return new ActionInViewModel(ca, vm.IsEnabled(ca, context), ActionRenderPositionEnum.Context);
                 if (IsRoot)
-                    foreach (var xa in rt.ContextActions.Where(a => string.Equals(a.ViewModelName, vm.Name, StringComparison.OrdinalIgnoreCase)))
+                    foreach (var xa in rt.ContextActions.Where(a => !shownByColumn.Contains(a) && string.Equals(a.ViewModelName, vm.Name, StringComparison.OrdinalIgnoreCase)))
                         yield return new ActionInViewModel(xa, vm.IsEnabled(xa, context), ActionRenderPositionEnum.Context);
             }
         }

@@ -17,12 +17,13 @@ namespace StreamingAppGenericAPIAndControllers
         {
         }
 
+        [NonAction]
         public string Get(string VMId, string vMClassId, [FromQuery] string action)
         {
             return Get(VMId, vMClassId, action, "");
         }
 
-        public string Get(string VMId, string vMClassId, [FromQuery] string action, string clientIdForNavigationVerification)
+        public string Get(string VMId, string vMClassId, [FromQuery] string action, string clientIdForNavigationVerification = "")
         {
             var app = GetOrAddStreamingAppInstanceEnter();
             try

@@ -382,12 +382,12 @@ namespace StreamingApp
 							_lastknownEvolveTime = lastevolved;
 							//This will force a hard refresh of all StreamingViewModels. There are good chances it could take VERY LONG TIME...
 							SignalLostContextToAll();
+							_timerForServerSideRefresh.Start();
 							return;
 						}
-						// DateTime.Today is midnight, so the second test is true only when
-						// lastsent is more than 20 seconds before midnight today. For example, a
-						// send at 23:59:50 yesterday does not count, but one at 23:59:30 does.
-						if ((versionid != _lasttimewecheckedversionid) || (lastsent.AddSeconds(20) < DateTime.Today))
+						// Work is also done when the server has sent nothing for more than 20
+						// seconds.
+						if ((versionid != _lasttimewecheckedversionid) || (lastsent.AddSeconds(20) < DateTime.Now))
 						{
 							_lasttimewecheckedversionid = versionid;
 							needToWorkHard = true;
