@@ -157,7 +157,7 @@ namespace EcoSpaceGenericx
                 LastLogFromCreationOfPrototypeTypeSystem = new StringBuilder()
                     .AppendLine("Type system created " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " for checksum " + checksum)
                     .AppendLine(m.TypeSystem.AllClasses.Count + " classes, " + m.ViewModels.Count + " view models, " + m.Actions.GlobalActions.Count + " global actions");
-                ViewModelDefinitionsInApplication.Register(typeof(RunningModelEcoSpace_A0), m.ViewModels, m.Actions);
+                ViewModelDefinitionsInApplication.Register(typeof(RunningModelEcoSpace_A0), m.ViewModels, m.Actions, m.TypeSystem);
                 Eco.MVC.StylesInModelCssGenerator.ReEvaluateNextTime();
                 OnNewModelIsUsedForFirstTime?.Invoke(null, new OnNewModelIsUsedForFirstTimeArgs { Modlrfile = b });
                 return m;

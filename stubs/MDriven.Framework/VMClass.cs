@@ -112,7 +112,8 @@ namespace Eco.ViewModel.Runtime
                 if (el is IProperty p) return p.StructuralFeature.Type_;
                 if (el?.UmlType != null) return el.UmlType;
                 var v = Current();
-                var ts = Owner?.ViewModelClass?.ViewModel?.EcoSpace?.TypeSystem;
+                var vm = Owner?.ViewModelClass?.ViewModel;
+                var ts = vm?.EcoSpace?.TypeSystem ?? vm?.Definition.TypeSystem;
                 if (v is IObject o) return o.UmlClass;
                 return v == null ? ts?.GetClassifierByName("String") : ts?.GetClassifierByType(v.GetType());
             }

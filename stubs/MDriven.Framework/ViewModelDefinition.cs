@@ -119,6 +119,8 @@ namespace Eco.ViewModel.Runtime
         internal List<(string name, string type)> Variables = new List<(string, string)>();
         internal List<string> SearchExpressions = new List<string>();
         internal List<XElement> Validations = new List<XElement>();
+        /// <summary>The type system of the model the view came with, for views made without a space.</summary>
+        internal IEcoTypeSystem TypeSystem;
 
         public bool ModelIndependantDesign { get; set; }
 
@@ -257,12 +259,16 @@ namespace Eco.ViewModel.Runtime
         }
 
         /// <summary>Replaces all view models and actions of a space type, as loading a new model does.</summary>
-        public static void Register(Type ecoSpaceType, IEnumerable<ViewModelRTCreator> viewModels, ActionsRuntime actions)
+        public static void Register(Type ecoSpaceType, IEnumerable<ViewModelRTCreator> viewModels, ActionsRuntime actions, IEcoTypeSystem typeSystem = null)
         {
             lock (_entries)
             {
                 var e = new Entry { Actions = actions ?? new ActionsRuntime(), RefreshTimePoint = DateTime.Now.Ticks };
-                foreach (var vm in viewModels) e.ViewModels[vm.Name] = vm;
+                foreach (var vm in viewModels)
+                {
+                    vm.TypeSystem = typeSystem;
+                    e.ViewModels[vm.Name] = vm;
+                }
                 _entries[ecoSpaceType] = e;
                 _latest = ecoSpaceType;
             }

@@ -294,7 +294,7 @@ namespace Eco.ViewModel.Runtime
             EcoServiceProvider = sp ?? es;
             Name = definition.Name;
             TaggedValues = definition.TaggedValues;
-            var ts = es?.TypeSystem;
+            var ts = es?.TypeSystem ?? definition.TypeSystem;
             foreach (var cd in definition.Classes)
             {
                 var vc = new ViewModelClass

@@ -288,7 +288,7 @@ namespace WebApplication
                 // HandleResponse stops the default failure processing so the redirect to the error
                 // page is the response sent.
                 context.HandleResponse();
-                context.Response.Redirect("/Error?message=" + Uri.EscapeDataString(context.Exception.Message ?? string.Empty));
+                context.Response.Redirect("/Error/Error?message=" + Uri.EscapeDataString(context.Exception.Message ?? string.Empty));
                 return Task.FromResult(0);
             };
             options.Events.OnAuthorizationCodeReceived = context =>
