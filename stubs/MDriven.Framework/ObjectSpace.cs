@@ -342,6 +342,7 @@ namespace Eco.ObjectRepresentation
             return o;
         }
         public override void SubscribeToValue(ISubscriber subscriber) => _space?.Cache.Changed.AddSubscription(subscriber);
+        public override string ToString() => string.Join(",", _items.Select(o => o.ExternalId()));
     }
 
     /// <summary>

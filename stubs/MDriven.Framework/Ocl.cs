@@ -459,7 +459,13 @@ namespace Eco.Ocl
                 throw Error("Unknown member " + obj.UmlClass.Name + "." + name);
             }
             if (value == null)
+            {
+                // Navigating from nothing: a many-valued end gives an empty list, anything else nothing.
+                var ends = _ocl.Space.TypeSystem.AllClasses.Select(c => c.AllStructuralFeatures.GetItemByName(name)).Where(f => f != null).ToList();
+                if (ends.Count > 0 && ends.All(f => f is IAssociationEnd ae && ae.IsMultiple))
+                    return new ObjectList(_ocl.Space, ends[0].Type_ as IClass, null);
                 return null;
+            }
             throw Error("Cannot take " + name + " of " + value.GetType().Name);
         }
 

@@ -660,6 +660,37 @@ namespace Eco.ViewModel.Runtime
         /// Runs the view's search expressions with vSeekParam; vSeekParam may hold several terms separated by
         /// ';'. The union of the hits, at most the page length (or fetchMax), goes to vSeekerResult.
         /// </summary>
+        /// <summary>
+        /// Pasted rows (tab separated, in the order of the result grid's columns; a first line of column
+        /// names or presentations is skipped) are written back: the first cell finds the object of the
+        /// grid's class by the first column, or a new one is made; the other cells go to the writable columns.
+        /// </summary>
+        static List<IObject> WritePastedRows(ViewModel vm, ViewModelClass grid, string data)
+        {
+            var written = new List<IObject>();
+            if (grid?.IClass == null) return written;
+            var es = vm.EcoSpace;
+            var cols = grid.Columns.Where(c => !c.IsAction && c.DetailAssociation == null).ToList();
+            foreach (var line in data.Replace("\r\n", "\n").Split('\n').Where(l => l.Trim().Length > 0))
+            {
+                var cells = line.Split('\t');
+                if (cells.Select(c => c.Trim()).SequenceEqual(cols.Select(c => c.Name).Take(cells.Length)) ||
+                    cells.Select(c => c.Trim()).SequenceEqual(cols.Select(c => c.PresentationString).Take(cells.Length)))
+                    continue;
+                var key = cells[0].Trim();
+                var target = es.Cache.AllInstances(grid.IClass).FirstOrDefault(o => es.Ocl.Evaluate(o, cols[0].Expression).AsObject?.ToString() == key)
+                             ?? es.Cache.CreateNew(grid.IClass);
+                for (int i = 0; i < cols.Count && i < cells.Length; i++)
+                {
+                    var el = ((Eco.Ocl.OclServiceImpl)es.Ocl).EvaluateBound(target, cols[i].Expression, vm.Variables, false);
+                    if (el is IProperty p && p.Mutable && p.StructuralFeature is IAttribute)
+                        p.AsObject = Eco.Persistence.DatablockConverter.ConvertValueFromString(p.StructuralFeature.Type_.ObjectType, cells[i].Trim());
+                }
+                written.Add(target);
+            }
+            return written;
+        }
+
         public static void ExecuteSearch(IEcoServiceProvider sp, ViewModel vm, ref int searchbatch, ref List<object> oldseekvalues, out List<ViewModelClass> seekerVMCInEffect, int fetchMax, bool reQuery)
         {
             seekerVMCInEffect = vm.AllViewModelClasses.Values.Where(c => c.IsSeekerResult()).ToList();
@@ -670,6 +701,11 @@ namespace Eco.ViewModel.Runtime
             oldseekvalues = seekValues;
             var pageLength = vm.GetOclVariableValueFromName("vSeekerPageLength")?.AsObject is int pl && pl > 0 ? pl : (fetchMax > 0 ? fetchMax : int.MaxValue);
             var hits = new List<IObject>();
+            if (param.Contains('\t'))
+            {
+                vm.SetOclVariableValueFromName("vSeekerResult", WritePastedRows(vm, seekerVMCInEffect.FirstOrDefault(), param));
+                return;
+            }
             var terms = param.Split(';').Select(t => t.Trim()).Distinct().ToList();
             foreach (var term in terms)
             {

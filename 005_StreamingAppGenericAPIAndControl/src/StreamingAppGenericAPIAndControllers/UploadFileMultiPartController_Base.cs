@@ -27,7 +27,7 @@ namespace StreamingAppGenericAPIAndControllers
             public IFormFile File { get; set; }
         }
 
-        [HttpPost("api/UploadFileMultiPart")]
+        [HttpPost]
         public async Task<IActionResult> UploadFileMultiPart(TheUploadMessageFile upload)
         {
             var command = new ClientCommand_UploadFile();
