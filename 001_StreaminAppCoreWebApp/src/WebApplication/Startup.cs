@@ -82,6 +82,7 @@ namespace WebApplication
             services.AddScoped<IUserStore<SysUserAdaptor>, SysUserAdaptorStore>();
             services.AddScoped<IRoleStore<SysRoleAdaptor>, SysRoleAdaptorStore>();
             services.AddScoped<SysUserManager>();
+            ImplementationOfPasswordHashing.Init();
 
             services.AddIdentity<SysUserAdaptor, SysRoleAdaptor>()
                 .AddDefaultUI()

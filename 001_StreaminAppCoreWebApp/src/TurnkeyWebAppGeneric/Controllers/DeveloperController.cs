@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 
 namespace TurnkeyWebAppGeneric.Controllers {
+  [Microsoft.AspNetCore.Mvc.ModelBinding.Validation.ValidateNever]
   public class ServerDebugInfo {
     public System.Diagnostics.Process CurrentProcess {
       get {
@@ -55,6 +56,7 @@ namespace TurnkeyWebAppGeneric.Controllers {
     }
   }
 
+  [Microsoft.AspNetCore.Mvc.ModelBinding.Validation.ValidateNever]
   public class MemoryInfoVM {
     public bool EcoSpaceDebugging { get; set; }
     public string ESD_WrapperIDsToShow { get; set; }

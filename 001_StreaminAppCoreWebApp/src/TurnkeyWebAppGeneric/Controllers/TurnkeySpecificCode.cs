@@ -47,6 +47,12 @@ namespace TurnkeyWebAppGeneric.Controllers
             return PartialView();
         }
 
+        public override void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext filterContext)
+        {
+            TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.ConsiderCheckLicense(Request.Host + "/" + AppDomain.CurrentDomain.FriendlyName + "/" + Request.PathBase);
+            base.OnActionExecuting(filterContext);
+        }
+
         protected override void AfterEcoSpaceEnsured()
         {
             // The base hook runs first, so this second pass sees the ensured EcoSpace and the
