@@ -120,11 +120,15 @@ namespace Eco.MVC
     public static class StylesInModelCssGenerator
     {
         static string _css;
+        static object _cssMadeFrom;
         public static void ReEvaluateNextTime() => _css = null;
+        /// <summary>Made again when asked to, and when the styles were loaded or injected anew.</summary>
         public static string GetCss(Type ecoSpaceType)
         {
-            if (_css != null) return _css;
             var rt = ViewModelDefinitionsInApplication.GetActionsRuntime(ecoSpaceType);
+            var madeFrom = (rt, ViewModelReferenceTypeSupport.StylesInModelRefreshTime);
+            if (_css != null && madeFrom.Equals(_cssMadeFrom)) return _css;
+            _cssMadeFrom = madeFrom;
             var sb = new StringBuilder();
             if (rt != null)
                 foreach (var kv in rt.Styles)

@@ -451,6 +451,7 @@ namespace Eco.ObjectRepresentation
             var target = Eco.Support.TypeSupport.StripNullable(t);
             if (target.IsInstanceOfType(value)) return value;
             if (target == typeof(string)) return value.ToString();
+            if (target == typeof(DynamicEnumString)) return new DynamicEnumString(value.ToString());
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(target))
                 return Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
             return value;

@@ -483,7 +483,9 @@ namespace Eco.Ocl
             }
             var late = _ocl.Space.GetEcoService<IExternalLateBoundService>();
             if (late == null) throw Error(cls.Name + "." + m.Name + " has no body and no late bound service is registered");
-            var r = late.Execute(cls, obj, m, vars);
+            // A static method is handed an object of its class that is in no space's store, so the
+            // service still reaches the space through it.
+            var r = late.Execute(cls, obj ?? new EcoObject(_ocl.Space, cls, 0), m, vars);
             return r == null ? null : Unwrap(r);
         }
 

@@ -238,6 +238,12 @@ namespace Eco.ViewModel.Runtime
         static readonly Dictionary<Type, Entry> _entries = new Dictionary<Type, Entry>();
         static Type _latest;
 
+        /// <summary>The model layer brings the designer's style checker view with it.</summary>
+        static ViewModelDefinitionsInApplication() =>
+            InjectViewModelWithName("MDrivenStyleChecker", ViewModelRTCreator.LoadFromXmlString(
+                "<ViewModel Name='MDrivenStyleChecker'><Class Name='MDrivenStyleChecker'><Class Name='StyleCheckerRoot'/><Column Name='Sample' Expression=\"'Sample text'\"/></Class></ViewModel>"),
+                typeof(ModlrExtendedModelLayer.EcoModelLayerSpace_WithDiagrams));
+
         static Entry EntryFor(Type t, bool create)
         {
             lock (_entries)

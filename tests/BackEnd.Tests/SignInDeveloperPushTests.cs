@@ -8,10 +8,10 @@ namespace BackEnd.Tests;
 [Collection("server")]
 public class SignInDeveloperPushTests(ServerFixture server)
 {
-    static FormUrlEncodedContent Form(params string[] pairs) =>
+    internal static FormUrlEncodedContent Form(params string[] pairs) =>
         new(pairs.Chunk(2).Select(p => new KeyValuePair<string, string>(p[0], p[1])));
 
-    static async Task<string> Register(HttpClient http)
+    internal static async Task<string> Register(HttpClient http)
     {
         var name = "user" + Guid.NewGuid().ToString("N")[..8];
         var response = await http.PostAsync("Account/Register", Form("UserName", name, "Email", name + "@mail.example", "Password", "Secret123!", "ConfirmPassword", "Secret123!"));

@@ -219,6 +219,7 @@ namespace WebApplication
             });
            
             services.AddSingleton<CircuitHandler>(new StreamingAppCircuitHandler());
+            services.AddScoped<StreamingAppScopedService>();
             services.AddServerSideBlazor().AddHubOptions(options => 
             {
                 // Int32.MaxValue effectively lifts the per-message size cap for the Blazor hub, so
