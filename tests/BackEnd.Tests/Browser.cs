@@ -60,7 +60,8 @@ public sealed class Browser : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(true); _process.WaitForExit(5000); } catch { }
+        // The chromium wrapper script does not take its browser down with it; its profile names the whole tree.
+        try { _process.Kill(true); Process.Start("pkill", "-f " + _profile).WaitForExit(5000); } catch { }
         try { Directory.Delete(_profile, true); } catch { }
     }
 }
