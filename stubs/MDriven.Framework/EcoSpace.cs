@@ -280,7 +280,7 @@ namespace Eco.Handles
             NotifyChanged();
         }
 
-        /// <summary>Sets a single-valued end and keeps the other end of the association in step.</summary>
+        /// <summary>Sets a single-valued end and keeps the other end in step; an object on a many end is not changed by it.</summary>
         public void SetSingleLink(EcoObject o, IAssociationEnd end, EcoObject target)
         {
             var mine = GetLinks(o, end);
@@ -291,7 +291,7 @@ namespace Eco.Handles
             if (old != null)
             {
                 GetLinks(old, other).Remove(o);
-                MarkDirty(old);
+                if (!other.IsMultiple) MarkDirty(old);
             }
             mine.Clear();
             if (target != null)
@@ -309,7 +309,7 @@ namespace Eco.Handles
                     theirs.Clear();
                 }
                 if (!theirs.Contains(o)) theirs.Add(o);
-                MarkDirty(target);
+                if (!other.IsMultiple) MarkDirty(target);
             }
             MarkDirty(o);
             NotifyChanged();

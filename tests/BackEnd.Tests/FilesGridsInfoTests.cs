@@ -93,6 +93,7 @@ public class FilesGridsInfoTests(ServerFixture server)
         (await http.PostAsync("Account/Register", register)).EnsureSuccessStatusCode();
         Assert.StartsWith("<root><username>siteowner</username><guid>", await http.GetStringAsync("api/AccountInfo"));
 
+        Assert.Equal("<root><error>Site not found or not owned</error></root>", await http.GetStringAsync("api/MDrivenDesignerAsksPortalForServerPWD?site=list"));
         var client = new StreamingClient(http);
         var (vm, _) = await client.Open("$null$;MySites");
         await client.Action(vm, "MySites", "AddSite");

@@ -76,7 +76,7 @@ public class RestAndPagesTests(ServerFixture server)
         Assert.Contains("self.Count := self.Count + 1", await http.GetStringAsync("Turnkey/AngularPageDebug?name=ThingEdit&id=$null$&debug=debug"));
         Assert.Contains("id=\"app\"", await http.GetStringAsync("App/AngularApp"));
         Assert.Contains("data-usercontrol=\"true\"", await http.GetStringAsync("App/AngularAppUC"));
-        Assert.Contains("Vise", await http.GetStringAsync("Turnkey/DevelopmentViewModelChosen?ViewModelPicker=Index") + index);
+        Assert.Contains("<li>Things: ManyAssociation</li>", await http.GetStringAsync("Turnkey/DevelopmentViewModelChosen?ViewModelPicker=Index"));
         Assert.Contains("Picture: NativeType", await http.GetStringAsync("Turnkey/Development?view=ThingEdit"));
         Assert.Contains("timed out", await http.GetStringAsync("Turnkey/Timedout"));
         Assert.Contains(".Warning {color: red;}", await http.GetStringAsync("Turnkey/StylesInModelCss"));
