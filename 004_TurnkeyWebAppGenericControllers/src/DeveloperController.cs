@@ -21,18 +21,28 @@ namespace TurnkeyWebAppGeneric.Controllers
                 return false;
 
         }
-        public ActionResult ServerInfo(ServerDebugInfo serverDebugInfo)
+        public ActionResult ServerInfo()
         {
+            // Bound only after the check, since the model's setters change process-wide settings.
+            var serverDebugInfo = new ServerDebugInfo();
             if (CheckOk())
+            {
+                TryUpdateModel(serverDebugInfo);
                 return View("ServerInfo", serverDebugInfo);
+            }
             else
                 throw new System.Web.HttpException(501, "Turnkey server not in debug mode - please turn on Debug mode in Portal or TurnkeySettings.xml.");
         }
 
-        public ActionResult MemoryInfo(MemoryInfoVM memoryInfoVM)
+        public ActionResult MemoryInfo()
         {
+            // Bound only after the check, since the model's setters change process-wide settings.
+            var memoryInfoVM = new MemoryInfoVM();
             if (CheckOk())
+            {
+                TryUpdateModel(memoryInfoVM);
                 return View("MemoryInfo", memoryInfoVM);
+            }
             else
                 throw new System.Web.HttpException(501, "Turnkey server not in debug mode - please turn on Debug mode in Portal or TurnkeySettings.xml.");
         }

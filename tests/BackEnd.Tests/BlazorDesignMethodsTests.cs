@@ -154,6 +154,40 @@ public class BlazorDesignMethodsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task J15_token_refresh_stores_new_tokens_and_keeps_the_refresh_token_when_none_comes_back()
+    {
+        using var endpoint = new HttpListener();
+        var port = ServerFixture.FreePort();
+        endpoint.Prefixes.Add($"http://localhost:{port}/");
+        endpoint.Start();
+        _ = Task.Run(async () =>
+        {
+            foreach (var answer in new[] { "{\"access_token\":\"a1\",\"refresh_token\":\"r1\"}", "{\"access_token\":\"a2\"}" })
+            {
+                var context = await endpoint.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(answer));
+                context.Response.Close();
+            }
+        });
+        using var own = ServerFixture.StartOwn(folder =>
+        {
+            var settings = Path.Combine(folder, "App_Data", "TurnkeySettings.xml");
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("</TurnkeySettings>", $"<OpenID_TokenEndPoint>http://localhost:{port}/</OpenID_TokenEndPoint><OpenID_ClientId>c</OpenID_ClientId>" +
+                "<OpenIDConnectScope>s</OpenIDConnectScope><OpenIDConnectRedirectUrl>http://localhost/</OpenIDConnectRedirectUrl><OpenIDConnectAppSecret>x</OpenIDConnectAppSecret></TurnkeySettings>"));
+        });
+        var name = await SignInDeveloperPushTests.Register(own.NewClient(false));
+        var client = new StreamingClient(own.NewClient());
+        await client.Http.PostAsync("Account/Login", SignInDeveloperPushTests.Form("UserName", name, "Password", "Secret123!"));
+        var (vm, root) = await client.Open("$null$;MySites");
+        await client.Action(vm, "MySites", "RefreshTokens");
+        var pulled = await client.Pull(vm);
+        Assert.Equal("ok", Value(pulled, root, "TokenStatus"));
+        Assert.Equal("a1 r1", Value(pulled, root, "Tokens"));
+        await client.Action(vm, "MySites", "RefreshTokens");
+        Assert.Equal("a2 r1", Value(await client.Pull(vm), root, "Tokens"));
+    }
+
+    [Fact]
     public async Task J15_view_state_cookie_is_filled_with_the_current_view()
     {
         var client = new StreamingClient(server.NewClient());

@@ -72,7 +72,7 @@ public class FilesGridsInfoTests(ServerFixture server)
 
         var (cvm, _) = await client.Open(category + ";CategoryEdit");
         var xml = await client.Http.GetStringAsync($"api/ExcelPlugin?VMId={cvm}");
-        Assert.Contains("<column name='Name' presentation='Name' datatype='String'/>", xml);
+        Assert.Contains("<column name='Name' presentation='Thing&apos;s name' datatype='String'/>", xml);
         Assert.Contains("<Name>Gridthing</Name>", xml);
 
         var paste = new FormUrlEncodedContent(new Dictionary<string, string> { ["vmid"] = vm, ["pastedata"] = "Name\tCount\nGridthing\t12\nPasted\t5" });
@@ -98,7 +98,7 @@ public class FilesGridsInfoTests(ServerFixture server)
         var (vm, _) = await client.Open("$null$;MySites");
         await client.Action(vm, "MySites", "AddSite");
         Assert.Equal("<root><site>https://site.example</site></root>", await http.GetStringAsync("api/MDrivenDesignerAsksPortalForServerPWD?site=list"));
-        Assert.Equal("<root><user>siteuser</user><pwd>sitepwd</pwd><error/></root>", await http.GetStringAsync("api/MDrivenDesignerAsksPortalForServerPWD?site=https://SITE.example"));
+        Assert.Equal("<root><user>siteuser</user><pwd>site&amp;pwd</pwd><error/></root>", await http.GetStringAsync("api/MDrivenDesignerAsksPortalForServerPWD?site=https://SITE.example"));
         Assert.Equal("<root><error>Not logged in</error></root>", await server.NewClient().GetStringAsync("api/MDrivenDesignerAsksPortalForServerPWD?site=list"));
 
         Assert.Contains("<row>", await http.GetStringAsync("api/Logging"));
@@ -111,7 +111,10 @@ public class FilesGridsInfoTests(ServerFixture server)
     {
         using var rsa = RSA.Create(2048);
         File.WriteAllText(Path.Combine(server.RunFolder, "App_Data", "PortalPublicKey.pem"), rsa.ExportSubjectPublicKeyInfoPem());
-        var settings = "<TurnkeySettings settingsfile=\"true\"><ApplicationName>Pushed name</ApplicationName><MDrivenServerUser>a</MDrivenServerUser></TurnkeySettings>";
+        var page = Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>pushed</p>"));
+        var settings = "<TurnkeySettings settingsfile=\"true\"><ApplicationName>Pushed name</ApplicationName><MDrivenServerUser>a</MDrivenServerUser><TurnkeyClean>true</TurnkeyClean>" +
+            $"<ViewOverrides><Override name=\"Pushed\" extension=\"cshtml\"><content>{page}</content><pageScript/><pageStyle/></Override></ViewOverrides></TurnkeySettings>";
+        var overrides = Directory.CreateDirectory(Path.Combine(server.RunFolder, "Views", "EXT_OverridePages")).FullName;
         string Sign(string s) => Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(s), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         var http = server.NewClient();
 
@@ -122,5 +125,6 @@ public class FilesGridsInfoTests(ServerFixture server)
         var answer = await (await http.PostAsync("api/PortalPush", Json(good))).Content.ReadAsStringAsync();
         Assert.EndsWith(" and it worked", answer);
         Assert.Contains("Pushed name", File.ReadAllText(Path.Combine(server.RunFolder, "App_Data", "TurnkeySettings.xml")));
+        Assert.Equal("<p>pushed</p>", File.ReadAllText(Path.Combine(overrides, "Pushed.cshtml")));
     }
 }

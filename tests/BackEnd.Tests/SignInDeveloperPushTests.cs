@@ -66,13 +66,17 @@ public class SignInDeveloperPushTests(ServerFixture server)
         using var other = ServerFixture.StartOwn(folder =>
         {
             var settings = Path.Combine(folder, "App_Data", "TurnkeySettings.xml");
-            File.WriteAllText(settings, File.ReadAllText(settings).Replace("<ShowDebugInfo>true</ShowDebugInfo>", "<ShowDebugInfo>false</ShowDebugInfo><ShowDebugInfoPassword>pwd</ShowDebugInfoPassword>"));
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("<ShowDebugInfo>true</ShowDebugInfo>", "<ShowDebugInfo>false</ShowDebugInfo><ShowDebugInfoPassword>pwd</ShowDebugInfoPassword>")
+                .Replace("Back end sample", "Back end's sample"));
         });
         var http = other.NewClient();
-        Assert.StartsWith("Turnkey server not in debug mode", await http.GetStringAsync("Developer/ServerInfo"));
+        Assert.StartsWith("Turnkey server not in debug mode", await http.GetStringAsync("Developer/ServerInfo?StreamingAppNumberOfMinutesBeforeConsideringStale=7"));
+        Assert.DoesNotContain("Stale after 7 minutes", await http.GetStringAsync("Developer/ServerInfo?password=pwd"));
         Assert.Equal("Not debug mode or wrong pwd ", await http.GetStringAsync("Developer/Errors?password=nope"));
         Assert.Contains("Process", await http.GetStringAsync("Developer/ServerInfo?password=pwd"));
         Assert.Contains("Application_START", await http.GetStringAsync("Developer/Log?password=pwd"));
+        await http.GetAsync("Turnkey/AppReady");
+        Assert.Contains("appname=\"Back end's sample\"", await http.GetStringAsync("Turnkey/GlobalActionsMeta2"));
     }
 
     static async Task<(HubConnection hub, TaskCompletionSource told)> JoinHub(ServerFixture server)

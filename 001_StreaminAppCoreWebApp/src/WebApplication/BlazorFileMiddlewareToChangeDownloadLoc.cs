@@ -12,6 +12,7 @@ namespace WebApplication {
           Microsoft.AspNetCore.Http.HttpContext context) {
       string p = context.Request.Path.ToString();
 
+      lock (this)
       if (!_firstTimeCheckIfPublishedOrNotDone) {
         _wearepublished = false;
         var dirtofind =

@@ -72,7 +72,7 @@ namespace WebApplication
                 .Replace(@"-", "")
                 .Replace(@"/", "")
                 .Replace("å", "a")
-                .Replace("å", "a")
+                .Replace("ä", "a")
                 .Replace("ö", "o");
 
             GCSettings.LatencyMode = GCLatencyMode.Interactive;

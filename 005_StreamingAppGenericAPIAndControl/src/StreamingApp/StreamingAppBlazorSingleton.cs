@@ -79,14 +79,16 @@ namespace StreamingApp
                 if (ts.CacheTime() > _translationCacheTime)
                 {
                     _translationCacheTime = ts.CacheTime();
-                    _StreamingAppBlazorCachedScreens.Clear();
+                    lock (_StreamingAppBlazorCachedScreens) _StreamingAppBlazorCachedScreens.Clear();
                 }
             }
 
 
-            // This first lookup is done without the lock; the second lookup inside the lock
-            // prevents building a screen twice.
-            if (_StreamingAppBlazorCachedScreens.TryGetValue(cacheKey, out var result))
+            // This first lookup takes the lock only for the read; the second lookup inside the
+            // lock prevents building a screen twice.
+            MDriven.MVC.Core.BlazorScreen result;
+            lock (_StreamingAppBlazorCachedScreens)
+            if (_StreamingAppBlazorCachedScreens.TryGetValue(cacheKey, out result))
                 return result;
 
             lock (_StreamingAppBlazorCachedScreens)

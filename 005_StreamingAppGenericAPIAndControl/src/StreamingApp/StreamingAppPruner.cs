@@ -36,10 +36,10 @@ class StreamingAppPruner
                 finally
                 {
                     Monitor.Exit(this);
+                    // The timer restarts only when the lock was taken, so a failed TryEnter leaves
+                    // the timer stopped; a pass that throws still restarts it.
+                    _timerForServerSidePruning.Start();
                 }
-                // The timer restarts only when the lock was taken, so a failed TryEnter leaves the
-                // timer stopped.
-                _timerForServerSidePruning.Start();
             }
         };
         _timerForServerSidePruning.Interval = StreamingAppPruner.IntervalForServerSidePruning;

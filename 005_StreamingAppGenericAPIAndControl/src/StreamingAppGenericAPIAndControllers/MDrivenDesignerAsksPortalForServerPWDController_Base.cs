@@ -37,7 +37,7 @@ namespace StreamingAppGenericAPIAndControllers
                         {
                             var user = item.Properties["MDrivenUser"].GetValue<string>();
                             var pwd = item.Properties["MDrivenPWD"].GetValue<string>();
-                            result = "<root><user>" + user + "</user><pwd>" + pwd + "</pwd><error/></root>";
+                            result = "<root><user>" + System.Security.SecurityElement.Escape(user) + "</user><pwd>" + System.Security.SecurityElement.Escape(pwd) + "</pwd><error/></root>";
                             return;
                         }
                         else
@@ -53,7 +53,7 @@ namespace StreamingAppGenericAPIAndControllers
                         result = "<root>";
                         foreach (var item in sitelist)
                         {
-                            result += "<site>" + item + "</site>";
+                            result += "<site>" + System.Security.SecurityElement.Escape(item) + "</site>";
                         }
                         result += "</root>";
                     }

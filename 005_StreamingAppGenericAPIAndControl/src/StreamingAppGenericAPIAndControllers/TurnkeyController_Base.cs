@@ -430,7 +430,7 @@ namespace StreamingAppGenericAPIAndControllers
 
 
             var mainmenuattr =
-                $" appname='{TurnkeySettingFromFile.TurnKeySetting_ApplicationName}' showdebuginfo='{TurnkeySettingFromFile.TurnKeySetting_ShowDebugInfo}' timeoutminutes='{TurnkeySettingFromFile.TurnKeySetting_TurnkeyTimeoutMinutes}' ";
+                $" appname='{System.Security.SecurityElement.Escape(TurnkeySettingFromFile.TurnKeySetting_ApplicationName)}' showdebuginfo='{TurnkeySettingFromFile.TurnKeySetting_ShowDebugInfo}' timeoutminutes='{TurnkeySettingFromFile.TurnKeySetting_TurnkeyTimeoutMinutes}' ";
             var xdoc = XDocument.Parse("<mainmenu " + mainmenuattr + " />");
 
             xdoc.Root.Add(new XAttribute("GlobalBlazorClient", e.GlobalBlazorClient));

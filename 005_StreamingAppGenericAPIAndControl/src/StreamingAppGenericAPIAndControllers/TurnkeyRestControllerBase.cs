@@ -370,8 +370,8 @@ namespace StreamingAppGenericAPIAndControllers {
 			}
 			catch(Exception ex) {
 				// Any exception from the submit is returned as content prefixed with "error:" and
-				// the default success status.
-				return Content("error:" + ex.Message);
+				// a server error status.
+				return StatusCode(500, "error:" + ex.Message);
 			}
 		}
 

@@ -444,12 +444,14 @@ namespace StreamingAppGenericAPIAndControllers
         if (trans.CacheTime() > _translationCacheTime)
         {
           _translationCacheTime = trans.CacheTime();
-          AngularAndBlazorMetaPageCache.Clear();
+          lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.Clear();
         }
       }
-      if (AngularAndBlazorMetaPageCache.ContainsKey(cachekey))
+      MvcHtmlString cached;
+      lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.TryGetValue(cachekey, out cached);
+      if (cached != null)
       {
-        return AngularAndBlazorMetaPageCache[cachekey];
+        return cached;
       }
       else 
       {
@@ -548,13 +550,15 @@ namespace StreamingAppGenericAPIAndControllers
         if (trans.CacheTime() > _translationCacheTime)
         {
           _translationCacheTime = trans.CacheTime();
-          AngularAndBlazorMetaPageCache.Clear();
+          lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.Clear();
         }
       }
 
-      if (AngularAndBlazorMetaPageCache.ContainsKey(cachekey))
+      MvcHtmlString cached;
+      lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.TryGetValue(cachekey, out cached);
+      if (cached != null)
       {
-        return AngularAndBlazorMetaPageCache[cachekey];
+        return cached;
       }
       else 
       { // else not punt to override (because then we do not want the meta stuff but the tostring stuff of Blazor component standard as well)
@@ -674,13 +678,15 @@ namespace StreamingAppGenericAPIAndControllers
         if (trans.CacheTime() > _translationCacheTime)
         {
           _translationCacheTime = trans.CacheTime();
-          AngularAndBlazorMetaPageCache.Clear();
+          lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.Clear();
         }
       }
 
-      if (AngularAndBlazorMetaPageCache.ContainsKey(cachekey))
+      MvcHtmlString cached;
+      lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.TryGetValue(cachekey, out cached);
+      if (cached != null)
       {
-        return new Microsoft.AspNetCore.Mvc.ContentResult() { Content = AngularAndBlazorMetaPageCache[cachekey].ToString() };
+        return new Microsoft.AspNetCore.Mvc.ContentResult() { Content = cached.ToString() };
       }
       else
       {
@@ -825,8 +831,8 @@ namespace StreamingAppGenericAPIAndControllers
     }
 
     /// <summary>
-    /// Shared by Angular pages, Blazor meta and tag-expander output. Some reads and Clear calls
-    /// happen outside the lock that guards Add and Remove.
+    /// Shared by Angular pages, Blazor meta and tag-expander output. Reads, Clear, Add and Remove
+    /// take the lock on it.
     /// </summary>
     public static Dictionary<string, MvcHtmlString> AngularAndBlazorMetaPageCache = new Dictionary<string, MvcHtmlString>();
   }

@@ -44,9 +44,9 @@ namespace StreamingAppLogic
                                     datatype =
                                         Eco.Support.TypeSupport.StripNullable(col.ModelInfo.Type_.ObjectType)
                                             .Name;
-                                // Names and presentation strings are put into the attributes
-                                // unescaped, so a quote in either one breaks the XML.
-                                sb.AppendLine("<column name='" + col.Name + "' presentation='" + col.PresentationString + "' datatype='" + datatype + "'/>");
+                                // Names and presentation strings are escaped, so a quote in
+                                // either one keeps the XML well formed.
+                                sb.AppendLine("<column name='" + System.Security.SecurityElement.Escape(col.Name) + "' presentation='" + System.Security.SecurityElement.Escape(col.PresentationString) + "' datatype='" + datatype + "'/>");
                             }
                         }
                     sb.Append("</meta>");

@@ -155,9 +155,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer
 		private static string RefreshAccessTokenOptionToIgnoreTime(System.Net.Http.HttpClient client,IObject currentuser,bool ignoreTime)
 		{
 			string result="PatternProblem-SysUser";
-			// The service provider is read from currentuser before the null check below, so a null
-			// user fails here.
-			var spToUse=currentuser.ServiceProvider;
+			// A null user gives no service provider, so no user model pattern is found.
+			var spToUse=currentuser?.ServiceProvider;
             if (SysUserManager.DoWeEvenHaveUserModelPattern(spToUse))
             {
 				result="NoSysUserLoggedIn";
@@ -202,12 +201,11 @@ namespace TurnKeyEcoSpaceWithModelFromServer
 							var temp = JObject.Parse(responseContent);
 			
 							string atok = temp["access_token"].Value<string>();
-							var rtok = temp["refresh_token"].Value<string>();
+							var rtok = temp["refresh_token"]?.Value<string>() ?? refreshToken;
 
 							result="no tokens";
-							// The check uses the old access token, not the new one in atok, which
-							// is the one stored.
-							if(!string.IsNullOrEmpty(accessToken) && !string.IsNullOrEmpty(rtok))
+							// A response without a new refresh token keeps the old one.
+							if(!string.IsNullOrEmpty(atok) && !string.IsNullOrEmpty(rtok))
 							{
 								GraphAPISupport.UpdateSysToken(currentuser,"OpenIdConnect",atok,rtok);
 								result="ok";

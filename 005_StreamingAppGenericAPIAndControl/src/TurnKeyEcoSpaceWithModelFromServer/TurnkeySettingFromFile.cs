@@ -388,24 +388,23 @@ namespace TurnKeyEcoSpaceWithModelFromServer
                         // settings file on disk.
                         doc.Save(filenameTotalReplace);
 
-                        answer += OldStyleCss(pathforcss, doc);
-
-
-                        answer += OldStyleViewOverrides(pathviewoverrides, doc);
-
-                        
                         XElement cleanTurnkeyElement = doc.Root.Element("TurnkeyClean");
 
                         if (cleanTurnkeyElement != null && !string.IsNullOrEmpty(cleanTurnkeyElement.Value) &&
                             cleanTurnkeyElement.Value.Trim().ToLower() == "true")
                         {
-                            // The clean runs after the new CSS and overrides were written. It also
+                            // The clean runs before the new CSS and overrides are written. It
                             // deletes tkusercss.css and the whole EXT_OverridePages folder, so
-                            // content written just above can be removed again.
+                            // only what this upload brings is left.
                             answer += CleanTurnkeySiteFromAllExtras(appdatapath);
                         }
                         else
                             answer += "NOT CleanAllExtras\r\n";
+
+                        answer += OldStyleCss(pathforcss, doc);
+
+
+                        answer += OldStyleViewOverrides(pathviewoverrides, doc);
                     }
                 }
 

@@ -64,8 +64,8 @@ namespace StreamingApp
 			_timerForServerSidePruning.Elapsed += (s, e) =>
 			{
 				// The timer is stopped while a pass runs so passes cannot overlap. It restarts
-				// only after a completed pass, so if TryEnter fails within 1 ms the timer stays
-				// stopped.
+				// after each pass, also one that throws, but if TryEnter fails within 1 ms the
+				// timer stays stopped.
 				_timerForServerSidePruning.Stop();
 				// The interval is read again on every pass, so a value set through the runtime
 				// information takes effect on the next cycle.
@@ -80,8 +80,8 @@ namespace StreamingApp
 					finally
 					{
 						System.Threading.Monitor.Exit(this);
+						_timerForServerSidePruning.Start();
 					}
-					_timerForServerSidePruning.Start();
 				}
 			};
 			_timerForServerSidePruning.Interval = IntervalForServerSidePruning;

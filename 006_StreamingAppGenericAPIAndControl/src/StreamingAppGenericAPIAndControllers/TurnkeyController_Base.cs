@@ -478,7 +478,7 @@ namespace StreamingAppGenericAPIAndControllers {
 
 			var acts = ViewModelDefinitionsInApplication.GetActionsRuntime(EcoSpace.GetType());
 			string root = string.Format(@" appname='{0}' showdebuginfo='{1}' timeoutminutes='{2}' ",
-				TurnkeySettingFromFile.TurnKeySetting_ApplicationName,
+				System.Security.SecurityElement.Escape(TurnkeySettingFromFile.TurnKeySetting_ApplicationName),
 				TurnkeySettingFromFile.TurnKeySetting_ShowDebugInfo,
 				TurnkeySettingFromFile.TurnKeySetting_TurnkeyTimeoutMinutes);
 			XDocument doc = XDocument.Parse(@"<mainmenu " + root + @" />");

@@ -386,16 +386,18 @@ namespace StreamingAppGenericAPIAndControllers
 			if (trans != null)
 			{
 				cachekey += "_" + trans.DefaultLanguage;
-				// This check and the clear run outside the lock that guards the cache.
+				// The clear takes the lock that guards the cache.
 				if (trans.CacheTime() > _translationCacheTime)
 				{
 					_translationCacheTime = trans.CacheTime();
-					AngularAndBlazorMetaPageCache.Clear();
+					lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.Clear();
 				}
 			}
-			if (AngularAndBlazorMetaPageCache.ContainsKey(cachekey))
+			MvcHtmlString cached;
+			lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.TryGetValue(cachekey, out cached);
+			if (cached != null)
 			{
-				return AngularAndBlazorMetaPageCache[cachekey];
+				return cached;
 			}
 			else if (TryReadingOverridePage(m.ViewName + TurnkeyInterfaces.ViewOverrideConstants.ViewOverride_FilePostfix_ContentInStandard, out htmlstring))
 			{
@@ -527,13 +529,15 @@ namespace StreamingAppGenericAPIAndControllers
                 if (trans.CacheTime() > _translationCacheTime)
                 {
                     _translationCacheTime = trans.CacheTime();
-                    AngularAndBlazorMetaPageCache.Clear();
+                    lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.Clear();
                 }
 
             }
-            if (AngularAndBlazorMetaPageCache.ContainsKey(cachekey))
+            MvcHtmlString cached;
+            lock (AngularAndBlazorMetaPageCache) AngularAndBlazorMetaPageCache.TryGetValue(cachekey, out cached);
+            if (cached != null)
             {
-                return new ContentResult { Content = AngularAndBlazorMetaPageCache[cachekey].ToString() };
+                return new ContentResult { Content = cached.ToString() };
             }
             try
             {

@@ -59,7 +59,7 @@ namespace StreamingAppLogic
                                 string s = "";
                                 if (dcolumn.ModelInfo != null && dcolumn.ModelInfo.Type_ != null && dcolumn.ModelInfo.Type_.ObjectType != null)
                                     s = Eco.Support.TypeSupport.StripNullable(dcolumn.ModelInfo.Type_.ObjectType).Name;
-                                sb.AppendLine("<column name='"+dcolumn.Name+ "' presentation='"+dcolumn.PresentationString + "' datatype='" + s + "'/>");
+                                sb.AppendLine("<column name='"+System.Security.SecurityElement.Escape(dcolumn.Name)+ "' presentation='"+System.Security.SecurityElement.Escape(dcolumn.PresentationString) + "' datatype='" + s + "'/>");
 								}
 						}
                     }

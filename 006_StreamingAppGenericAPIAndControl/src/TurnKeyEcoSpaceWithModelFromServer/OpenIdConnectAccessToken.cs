@@ -40,7 +40,7 @@ public static class OpenIdConnectAccessToken {
     // Returns a status or error text, never a token. The result is overwritten step by step, so
     // whatever check fails last decides the message.
     string result = "PatternProblem-SysUser";
-    if(SysUserManager.DoWeEvenHaveUserModelPattern(currentuser.ServiceProvider)) {
+    if(SysUserManager.DoWeEvenHaveUserModelPattern(currentuser?.ServiceProvider)) {
       result = "NoSysUserLoggedIn";
       if(currentuser != null && currentuser.AsIObject() != null && !currentuser.AsIObject().IsNull()) {
         var TurnKeySetting_OpenID_TokenEndPoint =
@@ -96,11 +96,12 @@ public static class OpenIdConnectAccessToken {
             string contentans = readauthorization.Content.ReadAsStringAsync().Result;
             var tokenresp = JObject.Parse(contentans);
             var accesstokennew = tokenresp["access_token"].Value<string>();
-            var refreshtokennew = tokenresp["refresh_token"].Value<string>();
+            var refreshtokennew = tokenresp["refresh_token"]?.Value<string>() ?? refreshtoken;
             result = "no tokens";
-            // The new tokens are stored only when both checked values are non-empty; otherwise "no
-            // tokens" is returned and the stored tokens stay as they were.
-            if(!string.IsNullOrEmpty(accesstoken) && !string.IsNullOrEmpty(refreshtokennew)) {
+            // The new tokens are stored only when both are non-empty (a response without a new
+            // refresh token keeps the old one); otherwise "no tokens" is returned and the stored
+            // tokens stay as they were.
+            if(!string.IsNullOrEmpty(accesstokennew) && !string.IsNullOrEmpty(refreshtokennew)) {
               GraphAPISupport.UpdateSysToken(
                   currentuser, "OpenIdConnect", accesstokennew, refreshtokennew);
               result = "ok";

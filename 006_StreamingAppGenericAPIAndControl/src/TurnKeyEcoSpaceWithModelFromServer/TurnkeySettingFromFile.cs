@@ -310,20 +310,20 @@ namespace TurnKeyEcoSpaceWithModelFromServer
                         // ignores those elements on the next load.
                         doc.Save(actualfile);
 
-                        result += OldStyleCss(pathforcss, doc);
-
-                        result += OldStyleViewOverrides(pathviewoverrides, doc);
-
                         var tkcleanel = doc.Root.Element("TurnkeyClean");
                         // Only the text "true", after trimming and in any case, triggers the
-                        // clean. It runs after the CSS and overrides have been written, so it
-                        // deletes the tkusercss.css just saved.
+                        // clean. It runs before the CSS and overrides are written, so it keeps
+                        // the tkusercss.css saved below.
                         if (tkcleanel != null && !string.IsNullOrEmpty(tkcleanel.Value) && tkcleanel.Value.Trim().ToLower() == "true")
                         {
                             result += CleanTurnkeySiteFromAllExtras(appdatapath);
                         }
                         else 
                             result += "NOT CleanAllExtras\r\n";
+
+                        result += OldStyleCss(pathforcss, doc);
+
+                        result += OldStyleViewOverrides(pathviewoverrides, doc);
                     }
                 }
                 // This is also appended when the root attribute matches neither branch, in which

@@ -16,7 +16,7 @@ namespace StreaminAppCoreWebApp.Controllers
     /// Blazor component that renders a pushed view definition as a design-time preview with
     /// placeholder data, and re-renders when a new definition or style refresh is pushed.
     /// </summary>
-    public class MDDesignComp : ComponentBase
+    public class MDDesignComp : ComponentBase, IAsyncDisposable
     {
         private ViewModelRazorUI _viewmodelRazorUI;
         [Inject] public NavigationManager Navigation { get; set; }

@@ -38,11 +38,13 @@ namespace StreaminAppCoreWebApp.Controllers
 
     public static void DeRegisterSSBlazorComp(string designerGuid, MDDesignComp comp)
     {
+      lock (_designCompDict)
       if (_designCompDict.ContainsKey(designerGuid) && _designCompDict[designerGuid] == comp) _designCompDict.Remove(designerGuid);
     }
 
     public static void RegisterSSBlazorComp(string designerGuid, MDDesignComp comp)
     {
+      lock (_designCompDict)
       if (_designCompDict.ContainsKey(designerGuid)) _designCompDict[designerGuid] = comp;
       else _designCompDict.Add(designerGuid, comp);
     }
@@ -86,6 +88,7 @@ namespace StreaminAppCoreWebApp.Controllers
     public static string GetVMXMLFromDesignerGuid(string designerguid)
     {
       string s;
+      lock (_vmxmlDict)
       if (_vmxmlDict.TryGetValue(designerguid, out s)) return s;
       return "";
     }
@@ -106,7 +109,7 @@ namespace StreaminAppCoreWebApp.Controllers
 
       if (!string.IsNullOrEmpty(vmxml))
       {
-        _vmxmlDict[designerguid] = vmxml;
+        lock (_vmxmlDict) _vmxmlDict[designerguid] = vmxml;
       }
 
       bool refreshStylesInBrowser = false;
@@ -141,9 +144,11 @@ namespace StreaminAppCoreWebApp.Controllers
 
 
 
-      if (_designCompDict.ContainsKey(designerguid))
+      MDDesignComp comp;
+      lock (_designCompDict) _designCompDict.TryGetValue(designerguid, out comp);
+      if (comp != null)
       {
-        _designCompDict[designerguid].NewDesignedPushed(vmxml, refreshStylesInBrowser);
+        await comp.NewDesignedPushed(vmxml, refreshStylesInBrowser);
 
       }
 

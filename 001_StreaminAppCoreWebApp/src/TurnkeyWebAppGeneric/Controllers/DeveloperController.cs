@@ -165,17 +165,24 @@ namespace TurnkeyWebAppGeneric.Controllers {
       else return false;
     }
 
-    public ActionResult ServerInfo(ServerDebugInfo serverDebugInfo) {
-      if (CheckOk())
+    public async System.Threading.Tasks.Task<ActionResult> ServerInfo() {
+      // Bound only after the check, since the model's setters change process-wide settings.
+      var serverDebugInfo = new ServerDebugInfo();
+      if (CheckOk()) {
+        await TryUpdateModelAsync(serverDebugInfo);
         return View("ServerInfo",serverDebugInfo);
+      }
       else {
         return Content("Turnkey server not in debug mode - please turn on Debug mode in Portal or TurnkeySettings.xml.");
       }
     }
 
-    public ActionResult MemoryInfo(MemoryInfoVM memoryInfoVM) {
-      if (CheckOk())
+    public async System.Threading.Tasks.Task<ActionResult> MemoryInfo() {
+      var memoryInfoVM = new MemoryInfoVM();
+      if (CheckOk()) {
+        await TryUpdateModelAsync(memoryInfoVM);
         return View("MemoryInfo", memoryInfoVM);
+      }
       else {
         return Content("Turnkey server not in debug mode - please turn on Debug mode in Portal or TurnkeySettings.xml.");
       }
