@@ -201,11 +201,22 @@ public class BlazorDesignMethodsTests(ServerFixture server)
     {
         using var own = ServerFixture.StartOwn(null);
         var client = new StreamingClient(own.NewClient());
-        var (vm, root) = await client.Open("$null$;ModelChange");
-        await client.Update(vm, root, "AttributeName", "Colour");
-        await client.Action(vm, "ModelChange", "AddThingAttribute");
-        var model = XDocument.Load(Path.Combine(own.RunFolder, "App_Data", "SampleModel.model.xml"));
-        Assert.Contains(model.Root.Elements("Class").Single(c => (string)c.Attribute("Name") == "Thing").Elements("Attribute"), a => (string)a.Attribute("Name") == "Colour");
+        IEnumerable<string> ThingAttributes() => XDocument.Load(Path.Combine(own.RunFolder, "App_Data", "SampleModel.model.xml")).Root.Elements("Class")
+            .Single(c => (string)c.Attribute("Name") == "Thing").Elements("Attribute").Select(a => (string)a.Attribute("Name"));
+        async Task Change(string action, string name)
+        {
+            var (vm, root) = await client.Open("$null$;ModelChange");
+            await client.Update(vm, root, "AttributeName", name);
+            await client.Action(vm, "ModelChange", action);
+        }
+        await Change("AddThingAttribute", "Colour");
+        Assert.Contains("Colour", ThingAttributes());
+        await Change("DropThingMember", "Colour");
+        Assert.DoesNotContain("Colour", ThingAttributes());
+        await Change("AddThingAttribute", "Colour");
+        await Change("AddThingAttribute", "Size");
+        Assert.Contains("Colour", ThingAttributes());
+        Assert.Contains("Size", ThingAttributes());
     }
 
     [Fact]

@@ -39,6 +39,13 @@ public class StreamingTests(ServerFixture server)
         Assert.Equal("7", Value(next, root, "Count"));
         Assert.Equal("true", Value(next, root, "Active"));
         Assert.Equal("7", await client.Http.GetStringAsync($"api/ReadSingle?VMId={vm}&vMClassId=x&attribute=Count"));
+
+        await client.Action(vm, "GLOBAL", "Save");
+        var saved = (string)(await client.Pull(vm)).Single(m => Is(m, "IdChange"))["NewVMClassId"];
+        many[0]["Attribute"] = "Count";
+        many[0]["Value"] = "8";
+        (await client.Http.PostAsync("api/UpdateMany", Json(many))).EnsureSuccessStatusCode();
+        Assert.Equal("8", Value(await client.Pull(vm), saved, "Count"));
     }
 
     [Fact]

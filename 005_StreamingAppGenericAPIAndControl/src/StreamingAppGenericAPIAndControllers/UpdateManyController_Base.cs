@@ -37,7 +37,7 @@ namespace StreamingAppGenericAPIAndControllers
                             }
                         }
                         if (vm != null)
-                            vm.ConsumeClientMessage(new ClientCommand_Update() { VMClassId = command.VMClassId, Attribute = command.Attribute, Value = command.Value });
+                            vm.ConsumeClientMessage(new ClientCommand_Update() { VMClassId = vm.ResolvePotentialGuid(command.VMClassId), Attribute = command.Attribute, Value = command.Value });
                     }
 
                     if (vm != null)

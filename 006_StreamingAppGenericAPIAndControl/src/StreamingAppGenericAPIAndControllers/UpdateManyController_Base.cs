@@ -40,7 +40,7 @@ namespace StreamingAppGenericAPIAndControllers
                                 VMToReturn = ServerInstance.ViewModels[command.VMId];
                             }
                         if (VMToReturn != null)
-                            VMToReturn.ConsumeClientMessage(new ClientCommand_Update() { VMClassId = command.VMClassId, Attribute = command.Attribute, Value = command.Value });
+                            VMToReturn.ConsumeClientMessage(new ClientCommand_Update() { VMClassId = VMToReturn.ResolvePotentialGuid(command.VMClassId), Attribute = command.Attribute, Value = command.Value });
                     }
                     // Forbidden only when no command named a known view model, including an empty
                     // batch.

@@ -6,8 +6,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 public static class Misc {
 
   /// <summary>
-  /// Unknown views count as not classic. A view named "index" without an MVC tag, or any view
-  /// tagged MVC true, is a classic page; every other known view is not.
+  /// Unknown views give false, as classic pages do. A view named "index" without an MVC tag, or
+  /// any view tagged MVC true, is a classic page; every other known view is not.
   /// </summary>
   static public bool IsThisNotExplicitMVCNav(string view, EcoSpace es) {
     var vm = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(view, es);

@@ -153,6 +153,7 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 			result.LastReturned=this.LastReturned;
 			result.LastRequestInfo=this.LastRequestInfo;
 			result.ReserveForSessionUntil=this.ReserveForSessionUntil;
+			if (this._runningEcoSpace!=null)
 			foreach (var asyncExc in EcoServiceHelper.GetAsyncSupportService(this._runningEcoSpace).AsyncExceptions.ToArray()) {
 				result.AsyncErrors=result.AsyncErrors + asyncExc + ", ";
 			}
@@ -436,7 +437,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 								var submitResult=MDriven.WebApi.Client.WEBAPIProxy.GenericSend(mdrivenserverhttpclient,"SubmitNewModel",submitArgs,typeof(MDriven.WebApi.Client.SubmitNewModelResult)) as MDriven.WebApi.Client.SubmitNewModelResult;
 							}
 						}
-					} catch {
+					} catch (Exception e) {
+						throw new Exception("LiveUpdate.Perform could not apply, save or submit the model.\r\n" + e.Message, e);
 					}
 				}
 			}finally {
@@ -567,7 +569,7 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 							liveDrop.Properties["Result"].SetValue("Deleted association "+cl.Name+"."+membername);
 						}
 					}
-					
+					liveDrop.Properties["Done"].SetValue(DateTime.Now);
 				}
 			}
 			var liveAttributes=Eco.Services.EcoServiceHelper.GetOclService(sp).Evaluate("LiveUpdateAttribute.allinstances->select(x|x.Done.isnull)").AsObjectList;
@@ -578,7 +580,7 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 				string attributetype=liveAttribute.Properties["AttributeType"].AsObject as string;
 				var cl=mdllayeres.Ocl.Evaluate("Class.allinstances->select(x|x.Name='"+classname+"')->first").GetValue<Eco.ModelLayer.Class>();
 				var dt=mdllayeres.Ocl.Evaluate("Datatype.allinstances->select(x|x.Name='"+attributetype+"')->first").GetValue<Eco.ModelLayer.Datatype>();
-				if (!string.IsNullOrEmpty(attributetype)&&dt==null&&("Image,Blob,Double,Integer,String,DateTime,Boolean,Text").Contains(attributetype)) {
+				if (!string.IsNullOrEmpty(attributetype)&&dt==null&&("Image,Blob,Double,Integer,String,DateTime,Boolean,Text").Split(',').Contains(attributetype)) {
 					dt=new Eco.ModelLayer.Datatype(mdllayeres);
 					dt.Name=attributetype;
 				}
