@@ -71,6 +71,9 @@ public class RestAndPagesTests(ServerFixture server)
         Assert.Contains("Name=\"NewThing\"", await http.GetStringAsync("Turnkey/GlobalActionsMeta"));
         Assert.Contains("name=\"NewThing\"", await http.GetStringAsync("Turnkey/GlobalActionsMeta2"));
         Assert.Contains("ng-model='ThingEdit.Name'", await http.GetStringAsync("Turnkey/AngularPage?name=ThingEdit&id=$null$"));
+        var expander = Path.Combine(Directory.CreateDirectory(Path.Combine(server.RunFolder, "Views", "EXT_OverridePages")).FullName, "ThingRest.tagexpander.cshtml");
+        File.WriteAllText(expander, "<p>%Name.expression% %Nope.expression%</p>");
+        Assert.Contains("<p>self.Name %Nope.expression%</p>", await http.GetStringAsync("Turnkey/AngularPage?name=ThingRest&id=$null$"));
         Assert.Contains("AngularModalPageDynamicTemplate", await http.GetStringAsync("Turnkey/AngularModalPage?name=CategoryEdit&id=$null$"));
         Assert.Contains("data-popup=\"True\"", await http.GetStringAsync("Turnkey/AngularModalPage?name=CategoryEdit&id=$null$&isPopUp=true"));
         Assert.Contains("self.Count := self.Count + 1", await http.GetStringAsync("Turnkey/AngularPageDebug?name=ThingEdit&id=$null$&debug=debug"));

@@ -777,10 +777,11 @@ namespace StreamingAppGenericAPIAndControllers
     private static string ReplaceAll(string line, string endingwith, Dictionary<string, string> tagandvaluedict)
     {
       var retry = true;
+      var searchend = line.Length - 1;
       while (retry)
       {
         retry = false;
-        int indexofdoublequote = line.LastIndexOf(endingwith);
+        int indexofdoublequote = searchend < 0 ? -1 : line.LastIndexOf(endingwith, searchend);
         if ((indexofdoublequote > -1))
         {
           int indexofendsearch = indexofdoublequote + endingwith.Length;
@@ -801,8 +802,7 @@ namespace StreamingAppGenericAPIAndControllers
               else
               {
                 // An unknown placeholder of the form %Import(uri).control% is replaced with the
-                // downloaded content. A failed download leaves the placeholder in place and ends
-                // the loop for this suffix.
+                // downloaded content. A failed download leaves the placeholder in place.
                 if (valpostag.StartsWith("%Import("))
                 {
                   var importfile = valpostag.Replace("%Import(", "").Replace(").control%", "");
@@ -819,8 +819,11 @@ namespace StreamingAppGenericAPIAndControllers
                   }
                 }
               }
-              // Only the nearest '%' before the match is tried. An unresolved placeholder stops
-              // the loop, so earlier placeholders with the same suffix are left unexpanded.
+              // Only the nearest '%' before the match is tried. An unresolved placeholder is left
+              // in place and the search goes on before it; after a replacement it starts again
+              // from the end.
+              if (!retry) { searchend = itertriggerpoint - 1; retry = true; }
+              else searchend = line.Length - 1;
               break;
             }
             itertriggerpoint--;

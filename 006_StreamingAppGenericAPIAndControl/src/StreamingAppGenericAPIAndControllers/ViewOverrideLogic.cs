@@ -625,10 +625,11 @@ namespace StreamingAppGenericAPIAndControllers
         private static string ReplaceAll(string line, string endingwith, Dictionary<string, string> tagandvaluedict)
 		{
 			var b = true;
+			var searchend = line.Length - 1;
 			while (b)
 			{
 				b = false;
-				var idx = line.LastIndexOf(endingwith);
+				var idx = searchend < 0 ? -1 : line.LastIndexOf(endingwith, searchend);
 				if (idx > -1) //is there one?
 				{
 					var end = idx + endingwith.Length;
@@ -667,8 +668,10 @@ namespace StreamingAppGenericAPIAndControllers
                                     }
                                 }
                             }
-							// An unresolved tag leaves b unchanged, so once only unknown tags
-							// remain the loop ends and they stay in place.
+							// An unresolved tag stays in place and the search goes on before it;
+							// after a replacement it starts again from the end.
+							if (!b) { searchend = start - 1; b = true; }
+							else searchend = line.Length - 1;
 							break; //even if not found - leave and don't find again
 						}
 						start--;
