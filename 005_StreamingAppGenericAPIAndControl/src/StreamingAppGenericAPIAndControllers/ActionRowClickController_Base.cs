@@ -28,7 +28,7 @@ namespace StreamingAppGenericAPIAndControllers
             var app = GetOrAddStreamingAppInstanceEnter();
             try
             {
-                if (app.ViewModels.ContainsKey(VMId))
+                if (!string.IsNullOrEmpty(VMId) && app.ViewModels.ContainsKey(VMId))
                 {
                     using (new TraceOrigin(() => { return "ActionRowClickController " + vMClassId + " " + action; }))
                     {
@@ -50,7 +50,7 @@ namespace StreamingAppGenericAPIAndControllers
             var app = GetOrAddStreamingAppInstanceEnter();
             try
             {
-                if (app.ViewModels.ContainsKey(command.VMId))
+                if (!string.IsNullOrEmpty(command.VMId) && app.ViewModels.ContainsKey(command.VMId))
                 {
                     using (new TraceOrigin(() => { return "ActionRowClickController " + command.VMClassId + " " + command.Action; }))
                     {

@@ -36,8 +36,9 @@ namespace StreamingAppGenericAPIAndControllers
                         catch (Exception ex)
                         {
                             // A failing export closes the view model and returns the exception
-                            // text.
+                            // text with a server error status.
                             streamingApp.CloseAndRemove(streamingApp.ViewModels[VMId]);
+                            Response.StatusCode = 500;
                             return ex.Message;
                         }
                     }

@@ -188,6 +188,7 @@ namespace StreamingAppGenericAPIAndControllers
                     else if (member is VMManyAssociation)
                     { 
                         //Cannot set values into these, no good way to give person an index
+                        break;
                     }
                     else if (member is VMNativeTypeAttribute)
                     {
@@ -197,7 +198,7 @@ namespace StreamingAppGenericAPIAndControllers
                 else
                 {
                     // A segment not found on the current object becomes a FormFields key/value
-                    // entry; Key receives the segment, not the full dotted key.
+                    // entry and ends the path; Key receives the segment, not the full dotted key.
                     VMAbstractMember container;
                     p.TryGetValue("FormFields", out container);
                     if (container is VMManyAssociation)
@@ -218,6 +219,7 @@ namespace StreamingAppGenericAPIAndControllers
                             }
                         }
                     }
+                    break;
                 }
             }
         }

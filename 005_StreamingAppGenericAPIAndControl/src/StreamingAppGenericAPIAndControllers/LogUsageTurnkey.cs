@@ -43,6 +43,8 @@ namespace StreamingAppGenericAPIAndControllers
         }
         public static void CentralLogging(string message,Exception e, bool debug)
         {
+            // Under a lock, so a second caller waits until log4net is set up.
+            lock (_theLogfilesOnTheServer)
             if (!loginitdone)
             {
                 loginitdone = true;

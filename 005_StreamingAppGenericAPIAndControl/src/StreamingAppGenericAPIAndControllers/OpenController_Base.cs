@@ -28,6 +28,7 @@ namespace StreamingAppGenericAPIAndControllers
         static bool _hasSystemTypeProperty;
         static bool _hasUserAgentProperty;
         static bool _hasSysCookiesNameAndValue;
+        static readonly object _probeLock = new object();
         public OpenController_Base(SysUserManager userManager, IMemoryCache memoryCache, Microsoft.AspNetCore.Hosting.IWebHostEnvironment env)
             :base(userManager, memoryCache, env)
         {
@@ -98,6 +99,8 @@ namespace StreamingAppGenericAPIAndControllers
             var action="started";
             try
             {
+                // The probe runs under a lock, so a second request waits for the flags it sets.
+                lock (_probeLock)
                 if (_hasSysSingleton == null && streamingApp.EcoSpace != null)
                 {
                     action = "Check SysSingleton existence";
@@ -118,7 +121,7 @@ namespace StreamingAppGenericAPIAndControllers
                             if (setm.Parameters.Count == 2 && setm.Parameters[0].Type.ObjectType == typeof(bool) && setm.Parameters[1].Type.ObjectType == typeof(string))
                             {
                                 var getm = ic.AllMethods.GetItemByName("GetLeftMenuShow");
-                                if (getm.Parameters.Count == 1 && getm.Parameters[0].Type.ObjectType == typeof(string))
+                                if (getm != null && getm.Parameters.Count == 1 && getm.Parameters[0].Type.ObjectType == typeof(string))
                                 {
                                     HasSetAndGetLeftMenuShow = true;
                                 }
@@ -132,9 +135,8 @@ namespace StreamingAppGenericAPIAndControllers
                         _hasSysCookiesNameAndValue = !ic2.Persistent;
                         if (!_hasSysCookiesNameAndValue)
                             Common.CentralLogging("SysCookie found but not used - MUST BE TRANSIENT");
-                        // This needs SysSingleton to exist. ic is dereferenced here even when
-                        // SysSingleton was not found.
-                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic.AllStructuralFeatures.GetItemByName("SysCookies") is Eco.UmlRt.IAssociationEnd;
+                        // This needs SysSingleton to exist.
+                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic != null && ic.AllStructuralFeatures.GetItemByName("SysCookies") is Eco.UmlRt.IAssociationEnd;
                         _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic2.AllStructuralFeatures.GetItemByName("Name") is Eco.UmlRt.IAttribute;
                         _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic2.AllStructuralFeatures.GetItemByName("Value") is Eco.UmlRt.IAttribute;
                         if (_hasSysCookiesNameAndValue)

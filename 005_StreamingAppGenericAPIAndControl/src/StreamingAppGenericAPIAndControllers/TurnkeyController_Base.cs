@@ -127,7 +127,7 @@ namespace StreamingAppGenericAPIAndControllers
             var res = "No Init, No OnNewModelIsUsedForFirstTime";
             if (_OnNewModelIsUsedForFirstTimeEventInitiated != null)
             {
-                res = "Init done " + _OnNewModelIsUsedForFirstTimeEventInitiated.Value.ToString("yyMMdd hh:mm") + "\r\n" + _logModelOnFirstUser;
+                res = "Init done " + _OnNewModelIsUsedForFirstTimeEventInitiated.Value.ToString("yyMMdd HH:mm") + "\r\n" + _logModelOnFirstUser;
             }
             return res;
         }
@@ -156,7 +156,7 @@ namespace StreamingAppGenericAPIAndControllers
 
         private static void TurnkeyController_Base_OnNewModelIsUsedForFirstTime(object sender, OnNewModelIsUsedForFirstTimeArgs e)
         {
-            Logg("Enter " + DateTime.Now.ToString("yyMMdd hh:mm") + "\r\n");
+            Logg("Enter " + DateTime.Now.ToString("yyMMdd HH:mm") + "\r\n");
             try
             {
                 var sLogStatus = "1";
@@ -353,6 +353,7 @@ namespace StreamingAppGenericAPIAndControllers
 
             _ = (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace.GetEcoService<IMDrivenMiscSettings>().GlobalToolbarMode;
 
+            lock (typeof(TurnkeyController_Base))
             if (GlobalStaticInitOnce != null)
             {
                 GlobalStaticInitOnce.Invoke((IEcoServiceProvider)(EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);
@@ -871,7 +872,7 @@ namespace StreamingAppGenericAPIAndControllers
                     serverIsStillStarting =
                         MapPathService.MapPath("Views/EXT_OverridePages/StartupViewTemplate_AppOverride.htm");
 
-                var unencoded = System.Web.HttpUtility.UrlDecode(redirectUrl);
+                var unencoded = System.Web.HttpUtility.UrlDecode(redirectUrl) ?? "";
                 if (unencoded.Length > 2 && unencoded.StartsWith("/"))
                     unencoded = unencoded.Substring(1, unencoded.Length - 1);
                 var redUrl = System.IO.File.ReadAllText(serverIsStillStarting)
@@ -973,6 +974,7 @@ namespace StreamingAppGenericAPIAndControllers
                         IsAppStartedTimeConsumingStartUpWorkDoneSemaphoreResetBackToNotStarted();
                         base.OnActionExecuting(filterContext);
                     }
+                    else throw;
                 }
             }
         }

@@ -116,6 +116,8 @@ namespace StreamingAppGenericAPIAndControllers
     /// </summary>
     private static void EnsureInit_EXT_ComponentsRazor()
     {
+      // Under a lock, so a second request waits until the lists are filled.
+      lock (typeof(ViewOverrideLogic))
       if (!_ComponentsRazorInitiated)
       {
         _ComponentsRazorInitiated = true;
@@ -187,6 +189,8 @@ namespace StreamingAppGenericAPIAndControllers
     /// </summary>
     private static void EnsureInit_EXT_Components()
     {
+      // Under a lock, so a second request waits until the lists are filled.
+      lock (typeof(ViewOverrideLogic))
       if (!_ComponentsInitiated)
       {
         _ComponentsInitiated = true;
@@ -750,10 +754,18 @@ namespace StreamingAppGenericAPIAndControllers
     /// One-shot watcher: the first write to the template removes its cache entry, disposes the
     /// watcher and asks viewers of the view to reload. A later render subscribes again.
     /// </summary>
+    private static Dictionary<string, FileSystemWatcher> _watchersByCachekey = new Dictionary<string, FileSystemWatcher>();
     private static void SubscribeToFileAndRemoveFromCacheOnChange(string viewname, string cachekey, string physicalpath)
     {
 
       var watcher = new FileSystemWatcher();
+      // One watcher per cache key; the one of an earlier fill of the same key is let go.
+      lock (_watchersByCachekey)
+      {
+        if (_watchersByCachekey.TryGetValue(cachekey, out var earlier))
+          earlier.Dispose();
+        _watchersByCachekey[cachekey] = watcher;
+      }
       watcher.Path = Path.GetDirectoryName(physicalpath);
       watcher.Filter = Path.GetFileName(physicalpath);
       watcher.NotifyFilter = NotifyFilters.LastWrite;

@@ -7,10 +7,9 @@ namespace TurnkeyInterfaces
         private static int _MNoCounter = 0;
         public ServerUpdateCommand()
         {
-            _MNoCounter++;
             // Each instance takes the next number from a static counter shared by all subclasses;
-            // the increment is not atomic, so concurrent constructions can get the same number.
-            MNo = _MNoCounter;
+            // the increment is atomic, so concurrent constructions get distinct numbers.
+            MNo = System.Threading.Interlocked.Increment(ref _MNoCounter);
         }
         public string CType
         {

@@ -221,6 +221,9 @@ namespace StreamingApp
 			finally
 			{
 				_StreamingAppInstancesLock.ExitWriteLock();
+				// A wrapper that no instance took is handed back, outside the lock.
+				if (result == null)
+					actionToReturnEs(es);
 			}
 
 			// These steps run outside the write lock and only for a newly created instance. The
@@ -312,7 +315,7 @@ namespace StreamingApp
 					+ " FirstSeen=" + item.FirstSeen.ToString("HH:mm:ss")
 					+ " CausedSendAtThisTime=" + item.CausedSendAtThisTime.ToString("HH:mm:ss")
 					+ " Updated=" + item.Updated.ToString("HH:mm:ss")
-					+ " LastKnownShownView=" + ViewModels[item.LastKnownClientShownVMId.ToString()].VMClassId + "\\r\\n";
+					+ " LastKnownShownView=" + (ViewModels.TryGetValue(item.LastKnownClientShownVMId.ToString(), out var shown) ? shown.VMClassId : "") + "\\r\\n";
 			}
 			return result;
 		}
@@ -1719,12 +1722,20 @@ namespace StreamingApp
 			aviewmodel.ParseStylesInModel(ViewModelDefinitionsInApplication.GetActionsRuntime(estype), x);
 			ViewModelDefinitionsInApplication.ExternalLoadOfActions(estype, aviewmodel.XDoc.ToString());
 
+			_StreamingAppInstancesLock.EnterReadLock();
+			try
+			{
 			foreach (var app in _StreamingAppInstances.Values)
 			{
 				foreach (var item in ((app.ViewModels.ToArray()))) // since app.CloseAndRemove modifies the original
 				{
 					app.CloseAndRemove(item.Value);
 				}
+			}
+			}
+			finally
+			{
+				_StreamingAppInstancesLock.ExitReadLock();
 			}
 			SignalLostContextToAll();
 		}

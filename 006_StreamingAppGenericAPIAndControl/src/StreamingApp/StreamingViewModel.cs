@@ -2168,11 +2168,11 @@ namespace StreamingApp
         public void CreateMarkerForRunningAction()
         {
             Guid marker = Guid.NewGuid();
-            _markersForActionsRunning.Add(marker);
+            lock (_markersForActionsRunning) _markersForActionsRunning.Add(marker);
             _es.GetAsyncSupportService().PerformTaskAsync(
                 () =>
                 {
-                    _markersForActionsRunning.Remove(marker);
+                    lock (_markersForActionsRunning) _markersForActionsRunning.Remove(marker);
 
                     // we are done with all actions running
                     // fetch all messages then to be as quick as possible
@@ -2322,7 +2322,7 @@ namespace StreamingApp
             //start undo block if needed
             if (!undo.IsInTransaction && undo.UndoList.TopBlock!= null && undo.UndoList.TopBlock.ContainsChanges)
             {
-                undo.StartUndoBlock(undo.GetUniqueBlockName("propertychanges_" + Identity.ToString()));
+                undo.StartUndoBlock(undo.GetUniqueBlockName("propertychanges_" + GetIdentityConsiderUserControl().ToString()));
             }
         }
 

@@ -32,8 +32,8 @@ namespace StreamingAppGenericAPIAndControllers
             var ServerInstance = GetOrAddStreamingAppInstanceEnter();
             try
             {
-                // No empty check here, so a null VMId makes ContainsKey throw.
-                if (ServerInstance.ViewModels.ContainsKey(VMId))
+                // An empty VMId is not found.
+                if (!string.IsNullOrEmpty(VMId) && ServerInstance.ViewModels.ContainsKey(VMId))
                 {
                     using (new TraceOrigin(() => { return "ActionRowClickController " + vMClassId + " " + action; }))
                     {

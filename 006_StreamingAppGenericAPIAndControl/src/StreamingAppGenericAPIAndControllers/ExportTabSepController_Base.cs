@@ -42,7 +42,7 @@ namespace StreamingAppGenericAPIAndControllers
                         catch (Exception e)
                         {
                             ServerInstance.CloseAndRemove(ServerInstance.ViewModels[VMId]);
-                            return e.Message;
+                            throw new HttpResponseException(Request.CreateResponse(System.Net.HttpStatusCode.InternalServerError, e.Message));
                         }
                     }
                 }

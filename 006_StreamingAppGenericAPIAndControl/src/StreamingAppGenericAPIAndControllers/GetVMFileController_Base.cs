@@ -108,6 +108,7 @@ namespace StreamingAppGenericAPIAndControllers
                     {
                         stream.CopyTo(zipStream);
                     }
+                    stream.Dispose();
 
                     // ms is rewound so StreamContent sends it from the first compressed byte.
                     ms.Seek(0, SeekOrigin.Begin);

@@ -131,9 +131,8 @@ namespace StreamingAppGenericAPIAndControllers {
 			string res = "No Init, No OnNewModelIsUsedForFirstTime";
 			if(_OnNewModelIsUsedForFirstTimeEventInitiated.HasValue)
 			{
-				// The hh format is a 12-hour clock without AM or PM, so morning and evening times
-				// look the same.
-				res = "Init done "+ _OnNewModelIsUsedForFirstTimeEventInitiated.Value.ToString("yyMMdd hh:mm")+"\r\n" + _logModelOnFirstUser;
+				// The HH format is a 24-hour clock, so morning and evening times differ.
+				res = "Init done "+ _OnNewModelIsUsedForFirstTimeEventInitiated.Value.ToString("yyMMdd HH:mm")+"\r\n" + _logModelOnFirstUser;
 			}
 			return res;
 		}
@@ -164,7 +163,7 @@ namespace StreamingAppGenericAPIAndControllers {
 		/// </summary>
 		private static void TurnkeyController_Base_OnNewModelIsUsedForFirstTime(object sender, OnNewModelIsUsedForFirstTimeArgs e)
 		{
-			Logg("Enter " + DateTime.Now.ToString("yyMMdd hh:mm")+"\r\n");
+			Logg("Enter " + DateTime.Now.ToString("yyMMdd HH:mm")+"\r\n");
 
 			try
 			{
@@ -397,7 +396,8 @@ namespace StreamingAppGenericAPIAndControllers {
 			else { (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).InstallCurrentUser(null, sessionId); }
 
 			// The static action runs once, against the first EcoSpace made ready, and is then
-			// cleared; concurrent first requests may both run it.
+			// cleared; the lock keeps concurrent first requests from both running it.
+			lock (typeof(TurnkeyController_Base))
 			if (GlobalStaticInitOnce != null)
 			{
 				GlobalStaticInitOnce((EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);

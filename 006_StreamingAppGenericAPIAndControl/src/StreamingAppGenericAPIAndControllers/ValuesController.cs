@@ -143,6 +143,7 @@ namespace StreamingAppGenericAPIAndControllers
         private static bool? _hasSysSingleton;
         private static bool _hasClientIPProperty;
         private static bool _hasSystemTypeProperty;
+        private static readonly object _probeLock = new object();
         private static bool _hasUserAgentProperty;
         private static bool _hasSysCookiesNameAndValue;
 
@@ -207,6 +208,7 @@ namespace StreamingAppGenericAPIAndControllers
 			string instep = "started";
 			try
 			{
+                lock (_probeLock)
                 if (!_hasSysSingleton.HasValue && streamingApp.EcoSpace != null)
                 {
                     instep = "Check SysSingleton existence";

@@ -102,6 +102,8 @@ namespace StreamingAppGenericAPIAndControllers
 		/// </summary>
 		private static void EnsureInit_EXT_ComponentsRazor()
 		{
+			// Under a lock, so a second request waits until the lists are filled.
+			lock (typeof(ViewOverrideLogic))
 			if (!_ComponentsRazorInitiated)
 			{
 				_ComponentsRazorInitiated = true;
@@ -166,6 +168,8 @@ namespace StreamingAppGenericAPIAndControllers
 		/// </summary>
 		private static void EnsureInit_EXT_Components()
 		{
+			// Under a lock, so a second request waits until the lists are filled.
+			lock (typeof(ViewOverrideLogic))
 			if (!_ComponentsInitiated)
 			{
 				_ComponentsInitiated = true;
@@ -592,10 +596,18 @@ namespace StreamingAppGenericAPIAndControllers
         /// The watcher removes itself after the first write and tells viewers of the view to
         /// reload; the next request renders the file again and sets up a new watcher.
         /// </summary>
+        private static Dictionary<string, FileSystemWatcher> _watchersByCachekey = new Dictionary<string, FileSystemWatcher>();
         private static void SubscribeToFileAndRemoveFromCacheOnChange(string viewname, string cachekey, string physicalpath)
         {
             //Subscribe to changes on the file, if shanged-> remove cached value and signal invalidate to client
             FileSystemWatcher watcher = new FileSystemWatcher();
+            // One watcher per cache key; the one of an earlier fill of the same key is let go.
+            lock (_watchersByCachekey)
+            {
+                if (_watchersByCachekey.TryGetValue(cachekey, out var earlier))
+                    earlier.Dispose();
+                _watchersByCachekey[cachekey] = watcher;
+            }
             //Watch the folder
             watcher.Path = Path.GetDirectoryName(physicalpath);
             //..and the file

@@ -131,8 +131,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer
                 newEcoSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(ACApp.GetCurrentCheckSumstring(), () => ACApp.CurrentVersion.ModlrFile, CodeDressOverridePath, MapPathService.GetDataDirectory(), TurnkeySettingFromFile.TurnKeySetting_CodeDressAssemblies);
                 if (_loggedForThisChecksum != CurrentCheckSum)
                 {
-                    _loggedForThisChecksum = CurrentCheckSum;
-                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(_loggedForThisChecksum);
+                    // The checksum is stored by the check below, which also marks the model as new.
+                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(CurrentCheckSum);
                     AngularAndBlazorMetaPageCache.Clear();
                 }
 
@@ -211,9 +211,14 @@ namespace TurnKeyEcoSpaceWithModelFromServer
             return modelBytes;
         }
 
+        // One watcher at a time; it is dropped when it fires, and the next blank space sets up another.
+        private FileSystemWatcher _autoReloadWatcher;
         private void SetUpFileWatchForAutoReload()
         {
+            if (_autoReloadWatcher != null)
+                return;
             FileSystemWatcher watcher = new FileSystemWatcher();
+            _autoReloadWatcher = watcher;
             watcher.Path = Path.GetDirectoryName(PrototypeWithMDrivenDesignerInPath);
             watcher.Filter = Path.GetFileName(PrototypeWithMDrivenDesignerInPath);
             watcher.NotifyFilter = NotifyFilters.LastWrite;
@@ -221,6 +226,7 @@ namespace TurnKeyEcoSpaceWithModelFromServer
             {
                 watcher.EnableRaisingEvents = false;
                 watcher.Dispose();
+                _autoReloadWatcher = null;
                 StreamingAppInstance.SignalLostContextToAll();
             };
             watcher.EnableRaisingEvents = true;
@@ -367,6 +373,8 @@ namespace TurnKeyEcoSpaceWithModelFromServer
             else
             {
 
+                try
+                {
                 if (refresh)
                 {
                     //currently no way to know if there have been change to the model, so the now is refreshed.
@@ -377,6 +385,13 @@ namespace TurnKeyEcoSpaceWithModelFromServer
                 }
                 else
                     ecoSpaceWrapper.EcoSpace.Persistence.Refresh(false);
+                }
+                catch
+                {
+                    // The wrapper is in neither list now, so its space is destroyed here.
+                    ecoSpaceWrapper.ReturnEcoSpace();
+                    throw;
+                }
 
                 if (EcoLogSwitches.WebDebugPrint) Debug.Print("Existing EcoSpace used by TurnKeyEcoSpaceCreator");
                 if (ecoSpaceWrapper.ReserveForSessionUntil != null)

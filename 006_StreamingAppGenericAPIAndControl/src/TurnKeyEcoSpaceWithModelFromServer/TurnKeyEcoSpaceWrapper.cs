@@ -429,7 +429,7 @@ namespace TurnKeyEcoSpaceWithModelFromServer {
 								Modlr.Logic.ModlrFileHandler.SaveModlrFile((Eco.ModelLayer.EcoModelLayerSpace)mdllayeres,tempModlrFile,true,true,false,null,null);
 								byte[] modlrBytes=File.ReadAllBytes(tempModlrFile);
 								File.Delete(tempModlrFile);
-								HttpClient mdrivenserverhttpclient=GetMDrivenServerHttpClient();
+								using HttpClient mdrivenserverhttpclient=GetMDrivenServerHttpClient();
 								var submitArgs=new MDriven.WebApi.Client.SubmitNewModelArgs();
 								submitArgs.Modlrcontent=modlrBytes;
 								submitArgs.AppSlot="A0";

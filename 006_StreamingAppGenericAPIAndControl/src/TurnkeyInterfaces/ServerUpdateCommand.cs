@@ -12,10 +12,9 @@ namespace TurnkeyInterfaces
 		private string _immutablekey = null;
 		public ServerUpdateCommand()
 		{
-			// The increment is not atomic, so commands built on several threads at once can end up
-			// with the same MNo.
-			_MNoCounter++;
-			MNo = _MNoCounter;
+			// The increment is atomic, so commands built on several threads at once get distinct
+			// numbers.
+			MNo = System.Threading.Interlocked.Increment(ref _MNoCounter);
 		}
 		public int MNo { get; set; }
 
