@@ -353,7 +353,7 @@ namespace StreamingAppGenericAPIAndControllers
 
             _ = (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace.GetEcoService<IMDrivenMiscSettings>().GlobalToolbarMode;
 
-            lock (typeof(TurnkeyController_Base))
+            lock (_globalStaticInitOnceLock)
             if (GlobalStaticInitOnce != null)
             {
                 GlobalStaticInitOnce.Invoke((IEcoServiceProvider)(EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);
@@ -362,6 +362,7 @@ namespace StreamingAppGenericAPIAndControllers
         }
 
         public static Action<IEcoServiceProvider> GlobalStaticInitOnce { get; set; }
+        static readonly object _globalStaticInitOnceLock = new object();
 
         protected override void InitiateViewModelsByReadingModelAssembly()
         {

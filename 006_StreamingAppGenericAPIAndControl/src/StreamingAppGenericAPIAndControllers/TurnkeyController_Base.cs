@@ -397,7 +397,7 @@ namespace StreamingAppGenericAPIAndControllers {
 
 			// The static action runs once, against the first EcoSpace made ready, and is then
 			// cleared; the lock keeps concurrent first requests from both running it.
-			lock (typeof(TurnkeyController_Base))
+			lock (_globalStaticInitOnceLock)
 			if (GlobalStaticInitOnce != null)
 			{
 				GlobalStaticInitOnce((EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);
@@ -412,6 +412,7 @@ namespace StreamingAppGenericAPIAndControllers {
 			get;
 			set;
 		}
+		private static readonly object _globalStaticInitOnceLock = new object();
 
 		protected override void InitiateViewModelsByReadingModelAssembly()
 		{

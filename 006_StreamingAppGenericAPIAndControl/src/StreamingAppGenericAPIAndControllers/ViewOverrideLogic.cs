@@ -103,7 +103,7 @@ namespace StreamingAppGenericAPIAndControllers
 		private static void EnsureInit_EXT_ComponentsRazor()
 		{
 			// Under a lock, so a second request waits until the lists are filled.
-			lock (typeof(ViewOverrideLogic))
+			lock (_ComponentsRazorCSS)
 			if (!_ComponentsRazorInitiated)
 			{
 				_ComponentsRazorInitiated = true;
@@ -169,7 +169,7 @@ namespace StreamingAppGenericAPIAndControllers
 		private static void EnsureInit_EXT_Components()
 		{
 			// Under a lock, so a second request waits until the lists are filled.
-			lock (typeof(ViewOverrideLogic))
+			lock (_ComponentsExisting)
 			if (!_ComponentsInitiated)
 			{
 				_ComponentsInitiated = true;
