@@ -72,10 +72,10 @@ namespace WebApplication
             // is considered, and it then overrides any URL chosen above and forces plain HTTP.
             if (args.Length == 0)
             {
-                string pp = Environment.GetEnvironmentVariable("mdriventurnkeyport");
-                if (!string.IsNullOrEmpty(pp))
+                string portFromEnvironment = Environment.GetEnvironmentVariable("mdriventurnkeyport");
+                if (!string.IsNullOrEmpty(portFromEnvironment))
                 {
-                    urltouse = "http://*:" + pp;
+                    urltouse = "http://*:" + portFromEnvironment;
                     Startup.USEHTTPNOTHTTPS = true;
                 }
             }
@@ -87,34 +87,33 @@ namespace WebApplication
             // stored and logged below is a concrete address rather than a wildcard.
             urltouse = urltouse.Replace("*", System.Net.Dns.GetHostName());
             Startup.DoMDrivenSettingsInit();
-            Microsoft.AspNetCore.Builder.WebApplication app = null;
             var opt = new WebApplicationOptions
             {
                 ContentRootPath = Directory.GetCurrentDirectory(),
                 WebRootPath = Directory.GetCurrentDirectory(),
                 EnvironmentName = "Development"
             };
-            var WEB = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder(opt);
-            WEB.Services.AddRazorComponents().AddInteractiveServerComponents().AddInteractiveWebAssemblyComponents();
-            WEB.Services.Configure<ForwardedHeadersOptions>(ForwardedHeadersOptions =>
+            var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder(opt);
+            builder.Services.AddRazorComponents().AddInteractiveServerComponents().AddInteractiveWebAssemblyComponents();
+            builder.Services.Configure<ForwardedHeadersOptions>(options =>
             {
-                ForwardedHeadersOptions.ForwardedHeaders = ForwardedHeaders.All;
+                options.ForwardedHeaders = ForwardedHeaders.All;
                 // Forwarded headers are accepted only from proxies inside the private ranges 10/8,
                 // 172.16/12 and 192.168/16, so that client address and scheme are taken from the
                 // proxy.
-                ForwardedHeadersOptions.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 10, 0, 0, 0 }), 8));
-                ForwardedHeadersOptions.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 172, 16, 0, 0 }), 12));
-                ForwardedHeadersOptions.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 192, 168, 0, 0 }), 16));
+                options.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 10, 0, 0, 0 }), 8));
+                options.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 172, 16, 0, 0 }), 12));
+                options.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(new IPAddress(new byte[] { 192, 168, 0, 0 }), 16));
             });
-            WEB.Services.AddSingleton<IMDrivenBlazorApp, TheClientSingleton>();
-            WEB.Services.AddHttpClient();
-            Startup startup = new Startup(WEB.Environment, WEB.Configuration, externalhost);
-            startup.ConfigureServices(WEB.Services);
+            builder.Services.AddSingleton<IMDrivenBlazorApp, TheClientSingleton>();
+            builder.Services.AddHttpClient();
+            Startup startup = new Startup(builder.Environment, builder.Configuration, externalhost);
+            startup.ConfigureServices(builder.Services);
             // Under IIS the hosting process decides the bound address, so UseUrls is applied only
             // when self-hosting.
             if (!useIIS)
-                WEB.WebHost.UseUrls(urltouse);
-            app = WEB.Build();
+                builder.WebHost.UseUrls(urltouse);
+            var app = builder.Build();
 
             // Forwarded headers run before the rest of the pipeline so that later middleware sees
             // the original scheme and client address.
@@ -132,7 +131,7 @@ namespace WebApplication
             // the web root path.
             CommonStartUpWork(urltouse, useIIS);
 
-            startup.Configure(app, WEB.Environment);
+            startup.Configure(app, builder.Environment);
 
             app.Run();
         }

@@ -168,9 +168,9 @@ namespace WebApplication
 
             services.Configure<FormOptions>(x =>
             {
-                // 2147483647 is Int32.MaxValue, effectively no limit on multipart form bodies, so
-                // large uploads are accepted.
-                x.MultipartBodyLengthLimit = 2147483647;
+                // Int32.MaxValue effectively lifts the limit on multipart form bodies, so large
+                // uploads are accepted.
+                x.MultipartBodyLengthLimit = Int32.MaxValue;
             });
 
             services.AddRazorPages()
@@ -228,9 +228,9 @@ namespace WebApplication
             });
             services.AddSignalR();
 
-            var PW = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar +
+            var lateBoundAssemblyPath = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar +
                      "EXT_LateBoundAssembly";
-            TurnKeyEcoSpaceWrapper.InitExternalLateBound(PW);
+            TurnKeyEcoSpaceWrapper.InitExternalLateBound(lateBoundAssemblyPath);
 
             // Registers HttpClient only when nothing else already has, so an existing registration
             // is left untouched.
@@ -344,8 +344,8 @@ namespace WebApplication
                                 // Access token claims are appended to the identity that becomes
                                 // the cookie principal, so they are kept with the sign-in for its
                                 // lifetime.
-                                if (context.Principal.Identity is ClaimsIdentity )
-                                    (context.Principal.Identity as ClaimsIdentity).AddClaims(accessTokenClaims.Claims);
+                                if (context.Principal.Identity is ClaimsIdentity claimsIdentity)
+                                    claimsIdentity.AddClaims(accessTokenClaims.Claims);
                             }
                         }
                     }
@@ -463,15 +463,15 @@ namespace WebApplication
                                 {
                                     mdrivenserverurl = elem.Value;
 
-                                    XAttribute att = elem.Attribute("MDrivenServerUSER");
-                                    if (att != null && !string.IsNullOrEmpty(att.Value))
-                                        user = att.Value;
+                                    XAttribute attUser = elem.Attribute("MDrivenServerUSER");
+                                    if (attUser != null && !string.IsNullOrEmpty(attUser.Value))
+                                        user = attUser.Value;
 
-                                    XAttribute att2 = elem.Attribute("MDrivenServerPWD");
-                                    if (att2 != null && !string.IsNullOrEmpty(att2.Value))
-                                        pw = att2.Value;
+                                    XAttribute attPwd = elem.Attribute("MDrivenServerPWD");
+                                    if (attPwd != null && !string.IsNullOrEmpty(attPwd.Value))
+                                        pw = attPwd.Value;
 
-                                    XAttribute att3 = elem.Attribute("PrototypeWithMDrivenDesignerInPath");
+                                    XAttribute attPrototypePath = elem.Attribute("PrototypeWithMDrivenDesignerInPath");
 
                                     var copyassetstk = true;
                                     XAttribute attcopyassetstk = elem.Attribute("CopyAssetsTKOnStart");
@@ -484,37 +484,37 @@ namespace WebApplication
                                     if (attSkipSignalR != null && attSkipSignalR.Value != null && attSkipSignalR.Value.ToLower() == "true")
                                         MDriven.Net.Http.RealtimeStateSubscriberService.SkipSignalR = true;
 
-                                    if (att3 != null && !string.IsNullOrEmpty(att3.Value))
+                                    if (attPrototypePath != null && !string.IsNullOrEmpty(attPrototypePath.Value))
                                     {
                                         TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator
-                                            .SetPrototypeWithMDrivenDesignerInPath(att3.Value, copyassetstk);
+                                            .SetPrototypeWithMDrivenDesignerInPath(attPrototypePath.Value, copyassetstk);
                                     }
 
-                                    XAttribute att4 = elem.Attribute("CodeDressOverride");
-                                    if (att4 != null && !string.IsNullOrEmpty(att4.Value))
+                                    XAttribute attCodeDressOverride = elem.Attribute("CodeDressOverride");
+                                    if (attCodeDressOverride != null && !string.IsNullOrEmpty(attCodeDressOverride.Value))
                                     {
                                         TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator
-                                            .SetCodeDressOverridePath(att4.Value);
+                                            .SetCodeDressOverridePath(attCodeDressOverride.Value);
                                     }
 
-                                    XAttribute att5 = elem.Attribute("MDrivenDesignerRebel");
-                                    if (att5 != null && !string.IsNullOrEmpty(att5.Value) &&
-                                        att5.Value.ToLower() == "true")
+                                    XAttribute attRebel = elem.Attribute("MDrivenDesignerRebel");
+                                    if (attRebel != null && !string.IsNullOrEmpty(attRebel.Value) &&
+                                        attRebel.Value.ToLower() == "true")
                                     {
                                         TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator
                                             .SetMDrivenDesignerRebelMode();
                                     }
 
-                                    XAttribute att7 = elem.Attribute("ExternalAssetsTK");
-                                    if (att7 != null && !string.IsNullOrEmpty(att7.Value))
+                                    XAttribute attExternalAssetsTK = elem.Attribute("ExternalAssetsTK");
+                                    if (attExternalAssetsTK != null && !string.IsNullOrEmpty(attExternalAssetsTK.Value))
                                     {
-                                        TurnKeyEcoSpaceCreator.ExternalAssetsTK = att7.Value;
+                                        TurnKeyEcoSpaceCreator.ExternalAssetsTK = attExternalAssetsTK.Value;
                                     }
                                     
-                                    XAttribute att8 = elem.Attribute("EXT_ComponentsRazorPath");
-                                    if (att8 != null && !string.IsNullOrEmpty(att8.Value))
+                                    XAttribute attComponentsRazorPath = elem.Attribute("EXT_ComponentsRazorPath");
+                                    if (attComponentsRazorPath != null && !string.IsNullOrEmpty(attComponentsRazorPath.Value))
                                     {
-                                        TurnKeyEcoSpaceCreator.EXT_ComponentsRazorPath = att8.Value;
+                                        TurnKeyEcoSpaceCreator.EXT_ComponentsRazorPath = attComponentsRazorPath.Value;
                                     }
                                 }
                             }
@@ -631,9 +631,9 @@ namespace WebApplication
                                        new { controller = "Turnkey", action = "CatchAll404" }
                                        );
             });
-            if (app is IEndpointRouteBuilder)
+            if (app is IEndpointRouteBuilder routeBuilder)
             {
-                (app as IEndpointRouteBuilder)!.MapRazorComponents<FendaVex.Client.MDClient>()
+                routeBuilder.MapRazorComponents<FendaVex.Client.MDClient>()
                     .AddInteractiveServerRenderMode()
                     .AddInteractiveWebAssemblyRenderMode();
             }
@@ -658,14 +658,14 @@ namespace WebApplication
         /// </summary>
         private Type LoadComponentAssemblyAndReturnType(Type defaulttype)
         {
-            var pp = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar +
+            var overrideFolder = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar +
                      "EXT_FendaVex.Client.Override" + Path.DirectorySeparatorChar;
             var overridedllname = "FendaVex.Client.Override.dll";
             EcoSpaceGenericx.AssemblyHandling.EnsureAssemblyResolveSet();
-            var netDocumentsDllFile = Directory.GetFiles(pp, overridedllname, SearchOption.AllDirectories);
-           if(netDocumentsDllFile.Length!=0)
+            var overrideDllFiles = Directory.GetFiles(overrideFolder, overridedllname, SearchOption.AllDirectories);
+           if(overrideDllFiles.Length!=0)
             {
-                var dllFile = netDocumentsDllFile[0];
+                var dllFile = overrideDllFiles[0];
 
                 if (File.Exists(dllFile))
                 {

@@ -124,8 +124,8 @@ namespace StreaminAppCoreWebApp.Controllers
                     var vm = viewmodelRunTimeCreator.Iterate(null, viewUICreator, "RunningModelEcoSpaceBase", typeof(DefaultEcoSpace), ecoSpaceToUse, null, null, false);
                     string extra = "";
 
-                    var rr = viewmodelRunTimeCreator.GetRootTaggedValues();
-                    foreach (Eco.UmlRt.ITaggedValue item in rr.TaggedValues)
+                    var rootTaggedValues = viewmodelRunTimeCreator.GetRootTaggedValues();
+                    foreach (Eco.UmlRt.ITaggedValue item in rootTaggedValues.TaggedValues)
                     {
                         // Each root tagged value becomes an attribute on the root element; the
                         // value is HTML-encoded so quotes cannot break the markup, while the tag
@@ -148,9 +148,7 @@ namespace StreaminAppCoreWebApp.Controllers
                         _VMXMLLastRendered = VMXML;
 
 
-                        var sse = new ServerSideViewClientForModelIndependantDesign(vm);
-
-                        ViewClient = sse;
+                        ViewClient = new ServerSideViewClientForModelIndependantDesign(vm);
 
                         RenderPaus = false;
                     }

@@ -1,6 +1,6 @@
-using global::System;
-using global::System.Collections.Generic;
-using global::System.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Eco.ViewModel.Runtime;
 using MDriven.SharedInterfaces.WebAssembly;
 

@@ -162,8 +162,7 @@ namespace StreaminAppCoreWebApp.Controllers
 
         public IVMClassObject Root()
         {
-            var rto = EnsureIVMClassAndPutItCursorHandle(_vm.RootViewModelClass);
-            return rto;
+            return EnsureIVMClassAndPutItCursorHandle(_vm.RootViewModelClass);
         }
 
         private IVMClassObject EnsureIVMClassAndPutItCursorHandle(ViewModelClass vc)

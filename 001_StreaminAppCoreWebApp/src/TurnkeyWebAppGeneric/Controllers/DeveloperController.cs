@@ -5,9 +5,9 @@ namespace TurnkeyWebAppGeneric.Controllers {
   public class ServerDebugInfo {
     public System.Diagnostics.Process CurrentProcess {
       get {
-        var gg = System.Diagnostics.Process.GetCurrentProcess();
-        gg.Refresh(); //refresh the process info so the counters are updated.
-        return gg;
+        var process = System.Diagnostics.Process.GetCurrentProcess();
+        process.Refresh(); //refresh the process info so the counters are updated.
+        return process;
       }
     }
     public StreamingApp.AllStreamingAppRuntimeInformation StreamingAppDebugInfo {
@@ -105,36 +105,36 @@ namespace TurnkeyWebAppGeneric.Controllers {
 
     public System.Diagnostics.Process CurrentProcess {
       get {
-        var gg = System.Diagnostics.Process.GetCurrentProcess();
-        gg.Refresh(); //refresh the process info so the counters are updated.
-        return gg;
+        var process = System.Diagnostics.Process.GetCurrentProcess();
+        process.Refresh(); //refresh the process info so the counters are updated.
+        return process;
       }
     }
 
     public TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator.TurnKeyEcoSpaceCreatorRuntimeInformation TurnKeyEcoSpaceCreatorRuntimeInformation {
       get {
-        var gg = new Eco.Services.DebugSettingsStack();
-        gg.Push("WrapperIDsToShow", this.ESD_WrapperIDsToShow);
-        gg.Push("ShowWrapperSummary", this.ESD_ShowWrapperSummary);
-        gg.Push("CollectEcoSpaceDetails", this.ESD_CollectEcoSpaceDetails);
-        gg.Push("ShowOclDetails", this.ESD_ShowOclDetails);
-        gg.Push("ShowObjectDetails", this.ESD_ShowObjectDetails);
-        gg.Push("ShowSubscriptionsDetails", this.ESD_ShowSubscriptionsDetails);
-        gg.Push("ObjectFilter", this.ESD_ObjectFilter);
-        gg.Push("ShowEcoSpaceDerivedMembers", this.ESD_ShowEcoSpaceDerivedMembers);
+        var debugSettings = new Eco.Services.DebugSettingsStack();
+        debugSettings.Push("WrapperIDsToShow", this.ESD_WrapperIDsToShow);
+        debugSettings.Push("ShowWrapperSummary", this.ESD_ShowWrapperSummary);
+        debugSettings.Push("CollectEcoSpaceDetails", this.ESD_CollectEcoSpaceDetails);
+        debugSettings.Push("ShowOclDetails", this.ESD_ShowOclDetails);
+        debugSettings.Push("ShowObjectDetails", this.ESD_ShowObjectDetails);
+        debugSettings.Push("ShowSubscriptionsDetails", this.ESD_ShowSubscriptionsDetails);
+        debugSettings.Push("ObjectFilter", this.ESD_ObjectFilter);
+        debugSettings.Push("ShowEcoSpaceDerivedMembers", this.ESD_ShowEcoSpaceDerivedMembers);
         try {
-          var h = TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator.Singleton.GetRuntimeInformation(null, gg, 10);
-          return h as TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator.TurnKeyEcoSpaceCreatorRuntimeInformation;
+          var runtimeInformation = TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator.Singleton.GetRuntimeInformation(null, debugSettings, 10);
+          return runtimeInformation as TurnKeyEcoSpaceWithModelFromServer.TurnKeyEcoSpaceCreator.TurnKeyEcoSpaceCreatorRuntimeInformation;
         }
         finally {
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
-          gg.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
+          debugSettings.Pop();
         }
       }
     }
