@@ -13,50 +13,50 @@ namespace FendaVex.Client;
 public class MDClient : ComponentBase
 {
     [Inject]
-    IMDrivenBlazorApp MDrivenBlazorApp { get; set; }=null;
+    IMDrivenBlazorApp MDrivenBlazorApp { get; set; }
     [Inject]
-    NavigationManager NavigationManager { get; set; }=null;
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    NavigationManager NavigationManager { get; set; }
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         // Sequence numbers must stay constant literals and unique within this method; Blazor diffs
         // renders by them.
-        __builder.OpenComponent<Router>(0);
-        __builder.AddComponentParameter(1, "AppAssembly", this.GetType().Assembly);
-        __builder.AddComponentParameter(2, "OnNavigateAsync", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Routing.NavigationContext>(this, OnBeforeNav));
+        builder.OpenComponent<Router>(0);
+        builder.AddComponentParameter(1, "AppAssembly", this.GetType().Assembly);
+        builder.AddComponentParameter(2, "OnNavigateAsync", EventCallback.Factory.Create<NavigationContext>(this, OnBeforeNav));
         // Pages routable in the assembly holding MD are matched as well as this one.
-        __builder.AddComponentParameter(3, "AdditionalAssemblies", new[] { typeof(MD).Assembly });
-        __builder.AddAttribute(4, "Found", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.RouteData>)((routeData) => (__builder2) =>
+        builder.AddComponentParameter(3, "AdditionalAssemblies", new[] { typeof(MD).Assembly });
+        builder.AddAttribute(4, "Found", (RenderFragment<RouteData>)((routeData) => (childBuilder) =>
         {
-            __builder2.OpenComponent<Microsoft.AspNetCore.Components.RouteView>(5);
-            __builder2.AddComponentParameter(6, "RouteData", routeData);
-            __builder2.AddComponentParameter(7, "DefaultLayout", typeof(MDrivenMainLayout));
-            __builder2.CloseComponent();
+            childBuilder.OpenComponent<RouteView>(5);
+            childBuilder.AddComponentParameter(6, "RouteData", routeData);
+            childBuilder.AddComponentParameter(7, "DefaultLayout", typeof(MDrivenMainLayout));
+            childBuilder.CloseComponent();
         }
         ));
-        __builder.AddAttribute(8, "NotFound", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        builder.AddAttribute(8, "NotFound", (RenderFragment)((childBuilder) =>
         {
-            __builder2.OpenComponent<Microsoft.AspNetCore.Components.LayoutView>(9);
-            __builder2.AddComponentParameter(10, "Layout", typeof(MDrivenMainLayout));
-            __builder2.AddAttribute(11, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+            childBuilder.OpenComponent<LayoutView>(9);
+            childBuilder.AddComponentParameter(10, "Layout", typeof(MDrivenMainLayout));
+            childBuilder.AddAttribute(11, "ChildContent", (RenderFragment)((contentBuilder) =>
             {
-                __builder3.OpenElement(12, "p");
-                __builder3.AddContent(13, " NOT FOUND!!!!!++ ");
-                __builder3.AddContent(14, NavigationManager.BaseUri);
-                __builder3.AddContent(15, " OS: ");
-                __builder3.AddContent(16, RuntimeInformation.OSDescription);
-                __builder3.AddContent(17, " , ");
-                __builder3.AddContent(18, NavigationManager.Uri);
-                __builder3.CloseElement();
-                __builder3.AddMarkupContent(19, "\r\n      ");
+                contentBuilder.OpenElement(12, "p");
+                contentBuilder.AddContent(13, " NOT FOUND!!!!!++ ");
+                contentBuilder.AddContent(14, NavigationManager.BaseUri);
+                contentBuilder.AddContent(15, " OS: ");
+                contentBuilder.AddContent(16, RuntimeInformation.OSDescription);
+                contentBuilder.AddContent(17, " , ");
+                contentBuilder.AddContent(18, NavigationManager.Uri);
+                contentBuilder.CloseElement();
+                contentBuilder.AddMarkupContent(19, "\r\n      ");
                 // Cast to MarkupString, so the returned text is emitted as raw HTML; every URI
                 // placed in it is HTML-encoded first.
-                __builder3.AddContent(20, (Microsoft.AspNetCore.Components.MarkupString)GetSalvageNav(NavigationManager.Uri));
+                contentBuilder.AddContent(20, (MarkupString)GetSalvageNav(NavigationManager.Uri));
             }
             ));
-            __builder2.CloseComponent();
+            childBuilder.CloseComponent();
         }
         ));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
     public async void OnBeforeNav()
     {
@@ -76,12 +76,12 @@ public class MDClient : ComponentBase
         return "Not sure what this is "+System.Net.WebUtility.HtmlEncode(uri);
     }
 
-	string GetRouteDataAsString(Microsoft.AspNetCore.Components.RouteData routedat) 
+	string GetRouteDataAsString(RouteData routeData) 
     {
 		// Pairs a=1 and b=2 give "a=1, b=2, " with a trailing separator; no values give an empty
 		// string.
 		string result="";
-		foreach(var m in routedat.RouteValues) 
+		foreach(var m in routeData.RouteValues) 
         {
 			result=result+m.Key+"="+m.Value.ToString()+", ";
 		}
