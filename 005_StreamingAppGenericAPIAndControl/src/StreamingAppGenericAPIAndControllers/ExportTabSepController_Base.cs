@@ -30,8 +30,7 @@ namespace StreamingAppGenericAPIAndControllers
                     {
                         try
                         {
-                            var vmr = streamingApp.ViewModels[VMId].ExportSeekerResultGridAsTabSep(allOrJustPage);
-                            return vmr;
+                            return streamingApp.ViewModels[VMId].ExportSeekerResultGridAsTabSep(allOrJustPage);
                         }
                         catch (Exception ex)
                         {

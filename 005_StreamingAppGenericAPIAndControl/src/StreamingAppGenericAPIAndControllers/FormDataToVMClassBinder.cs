@@ -106,9 +106,8 @@ namespace StreamingAppGenericAPIAndControllers
         /// </summary>
         void UpdateFile(string name, string fileName, string contentType, byte[] bytes, VMClass model, ModelBindingContext bindingContext)
         {
-            var thewrapper = model;
             VMAbstractMember member;
-            thewrapper.TryGetValue("FormFiles", out member);
+            model.TryGetValue("FormFiles", out member);
             if (member is VMManyAssociation)
             {
                 var t = (member as VMManyAssociation).Descriptorofitems.CreateInstance(member.Owner, null);
@@ -118,7 +117,7 @@ namespace StreamingAppGenericAPIAndControllers
                     t.AsDictionary.TryGetValue("Name", out VMAbstractMember name_member);
                     t.AsDictionary.TryGetValue("FileName", out VMAbstractMember fileName_member);
                     t.AsDictionary.TryGetValue("ContentType", out VMAbstractMember contentType_member);
-                    t.AsDictionary.TryGetValue("Bytes", out VMAbstractMember member_member);
+                    t.AsDictionary.TryGetValue("Bytes", out VMAbstractMember bytes_member);
 
                     if (name_member is VMNativeTypeAttribute && name != null)
                         UpdateNativeTypeAttribute(name_member as VMNativeTypeAttribute, "Name", name, bindingContext);
@@ -126,9 +125,9 @@ namespace StreamingAppGenericAPIAndControllers
                         UpdateNativeTypeAttribute(fileName_member as VMNativeTypeAttribute, "FileName", fileName, bindingContext);
                     if (contentType_member is VMNativeTypeAttribute && contentType != null)
                         UpdateNativeTypeAttribute(contentType_member as VMNativeTypeAttribute, "ContentType", contentType, bindingContext);
-                    if (member_member is VMNativeTypeAttribute)
+                    if (bytes_member is VMNativeTypeAttribute)
                     {
-                        var dt = (member_member as VMNativeTypeAttribute).ClassifierOnAttribute;
+                        var dt = (bytes_member as VMNativeTypeAttribute).ClassifierOnAttribute;
                         if (dt != null)
                         {
                             var type = dt.ObjectType;
@@ -141,7 +140,7 @@ namespace StreamingAppGenericAPIAndControllers
                                 // content.
                                 if (type == typeof(byte[]))
                                 {
-                                    (member_member as VMNativeTypeAttribute).Value = bytes;
+                                    (bytes_member as VMNativeTypeAttribute).Value = bytes;
                                 }
                             }
                         }
@@ -150,7 +149,7 @@ namespace StreamingAppGenericAPIAndControllers
             }
             else
             {
-                Common.CentralLogging("WARNING: Missing the expected nesting FormFiles to receive file bytes " + thewrapper.ViewModelClass.Name);
+                Common.CentralLogging("WARNING: Missing the expected nesting FormFiles to receive file bytes " + model.ViewModelClass.Name);
             }
         }
 
@@ -164,7 +163,6 @@ namespace StreamingAppGenericAPIAndControllers
             var pathelements = key.Split('.');//DserialMe41.CorporateClient.LegalName
 
             VMClass p = model;
-            var nested1 = p.AsDictionary;
 
             foreach (var s in pathelements)
             {

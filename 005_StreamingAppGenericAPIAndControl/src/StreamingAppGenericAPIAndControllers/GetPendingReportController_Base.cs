@@ -30,10 +30,10 @@ namespace StreamingAppGenericAPIAndControllers
                     // reports through extramessage.
                     extramessage = "Generate returned null";
                     string outfilename;
-                    var image = sapp.ViewModels[vmid].GetPendingReport(id, out outfilename, out extramessage);
-                    if (image != null)
+                    var report = sapp.ViewModels[vmid].GetPendingReport(id, out outfilename, out extramessage);
+                    if (report != null)
                     {
-                        return File(image, "application/octet-stream", outfilename);
+                        return File(report, "application/octet-stream", outfilename);
                     }
                 }
                 // Every failure path throws, so the client never gets an empty file.

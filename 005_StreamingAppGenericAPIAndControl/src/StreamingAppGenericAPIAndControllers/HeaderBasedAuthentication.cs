@@ -27,10 +27,10 @@ namespace StreamingAppGenericAPIAndControllers
 
             public static void Check(ActionExecutingContext filterContext)
             {
-                string hRoot = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HeaderBasedAuthenticationTag;
-                if (!String.IsNullOrEmpty(hRoot))
+                string headerTag = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HeaderBasedAuthenticationTag;
+                if (!String.IsNullOrEmpty(headerTag))
                 {
-                    string transfer = GetHeaderContent(hRoot, filterContext.HttpContext);
+                    string transfer = GetHeaderContent(headerTag, filterContext.HttpContext);
                     if (transfer != null)
                     {
                         var id = new LocalIdentity(transfer);  // local code
@@ -43,19 +43,18 @@ namespace StreamingAppGenericAPIAndControllers
                 StringValues headerValues = context.Request.Headers[header];
                 if (headerValues != StringValues.Empty && headerValues.Count > 0)
                 {
-                    string msAuthHeader = headerValues[0];
-                    return msAuthHeader;
+                    return headerValues[0];
                 }
                 return null;
             }
             public static void CheckBasicAuthForRest(HttpContext context, IEcoServiceProvider sp)
             {
-                string headerName = GetHeaderContent("Authorization", context);
+                string authorizationHeader = GetHeaderContent("Authorization", context);
   
-                if (!string.IsNullOrEmpty(headerName))
+                if (!string.IsNullOrEmpty(authorizationHeader))
                 {
                     string transfer;
-                    if (SysUserManager.CommonAccount_TryLoginBasicHeader(sp, headerName, out transfer))
+                    if (SysUserManager.CommonAccount_TryLoginBasicHeader(sp, authorizationHeader, out transfer))
                     {
                         var id = new LocalIdentity(transfer);  // local code
                         context.User.AddIdentity(id); //only needed in core, since principal can already have identities (from the microsoft cookie)
@@ -65,10 +64,10 @@ namespace StreamingAppGenericAPIAndControllers
             public static  ClaimsIdentity CheckGetUser(HttpContext Context)
             {
              
-                string hRoot = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HeaderBasedAuthenticationTag;
-                if (!String.IsNullOrEmpty(hRoot))
+                string headerTag = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_HeaderBasedAuthenticationTag;
+                if (!String.IsNullOrEmpty(headerTag))
                 {
-                    string transfer = GetHeaderContent(hRoot, Context);
+                    string transfer = GetHeaderContent(headerTag, Context);
                     if (transfer != null)
                     {
                         return new LocalIdentity(transfer);  // local code

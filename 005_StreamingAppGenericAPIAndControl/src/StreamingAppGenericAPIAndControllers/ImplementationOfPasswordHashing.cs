@@ -25,8 +25,8 @@ namespace StreamingAppGenericAPIAndControllers
                 // is not a string makes the cast throw.
                 SysUserAdaptor su = new SysUserAdaptor()
                 {
-                    UserName = (string)(object)io.Properties["UserName"].AsObject,
-                    Email = (string)(object)io.Properties["Email"].AsObject,
+                    UserName = (string)io.Properties["UserName"].AsObject,
+                    Email = (string)io.Properties["Email"].AsObject,
                 };
                 return hasher.HashPassword(su, pwd);
             };
@@ -36,8 +36,8 @@ namespace StreamingAppGenericAPIAndControllers
                 var hasher = new PasswordHasher<SysUserAdaptor>();
                 SysUserAdaptor su = new SysUserAdaptor()
                 {
-                    UserName = (string)(object)io.Properties["UserName"].AsObject,
-                    Email = (string)(object)io.Properties["Email"].AsObject,
+                    UserName = (string)io.Properties["UserName"].AsObject,
+                    Email = (string)io.Properties["Email"].AsObject,
                 };
                 var res = hasher.VerifyHashedPassword(su, hash, pwd);
                 // Returns the PasswordVerificationResult as an int: 0 failed, 1 success, 2 success

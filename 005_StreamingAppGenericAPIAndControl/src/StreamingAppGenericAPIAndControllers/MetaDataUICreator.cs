@@ -178,46 +178,46 @@ namespace StreamingAppGenericAPIAndControllers
         private void AddGlobalSettings(ViewModel vm)
         {
             var turnkeyTimeOut = TurnKeyEcoSpaceWithModelFromServer.TurnkeySettingFromFile.TurnKeySetting_TurnkeyTimeoutMinutes;
-            var gs = new XElement("gs");
-            gs.Add(new XAttribute("name", "TurnkeyTimeoutMinutes"));
-            gs.Add(new XAttribute("value", turnkeyTimeOut));
+            var gsTurnkeyTimeout = new XElement("gs");
+            gsTurnkeyTimeout.Add(new XAttribute("name", "TurnkeyTimeoutMinutes"));
+            gsTurnkeyTimeout.Add(new XAttribute("value", turnkeyTimeOut));
 
             var ecoservice = EcoServiceHelper.GetEcoService<IMDrivenMiscSettings>(vm.EcoServiceProvider);
             if(!(ecoservice is null))
             {
-                var gs1 = new XElement("gs");
-                gs1.Add(new XAttribute("name", "GlobalCenteredPopUp"));
-                gs1.Add(new XAttribute("value", ecoservice.GlobalCenteredPopUp));
-                _xml.Root.Add(gs1);
+                var gsCenteredPopUp = new XElement("gs");
+                gsCenteredPopUp.Add(new XAttribute("name", "GlobalCenteredPopUp"));
+                gsCenteredPopUp.Add(new XAttribute("value", ecoservice.GlobalCenteredPopUp));
+                _xml.Root.Add(gsCenteredPopUp);
 
-                var gs2 = new XElement("gs");
-                gs2.Add(new XAttribute("name", "GlobalNavigateOnDoubleClickWithoutMenu"));
-                gs2.Add(new XAttribute("value", ecoservice.GlobalNavigateOnDoubleClickWithoutMenu));
-                _xml.Root.Add(gs2);
+                var gsNavigateOnDoubleClick = new XElement("gs");
+                gsNavigateOnDoubleClick.Add(new XAttribute("name", "GlobalNavigateOnDoubleClickWithoutMenu"));
+                gsNavigateOnDoubleClick.Add(new XAttribute("value", ecoservice.GlobalNavigateOnDoubleClickWithoutMenu));
+                _xml.Root.Add(gsNavigateOnDoubleClick);
 
-                var gsx = new XElement("gs");
-                gsx.Add(new XAttribute("name", "GlobalReadOnlyModeUseSaveAndLock"));
-                gsx.Add(new XAttribute("value", ecoservice.GlobalReadOnlyModeUseSaveAndLock));
-                _xml.Root.Add(gsx);
+                var gsReadOnlyModeUseSaveAndLock = new XElement("gs");
+                gsReadOnlyModeUseSaveAndLock.Add(new XAttribute("name", "GlobalReadOnlyModeUseSaveAndLock"));
+                gsReadOnlyModeUseSaveAndLock.Add(new XAttribute("value", ecoservice.GlobalReadOnlyModeUseSaveAndLock));
+                _xml.Root.Add(gsReadOnlyModeUseSaveAndLock);
                 if (vm.EcoSpace is DefaultEcoSpace)
                 {
-                    var gs3 = new XElement("gs");
-                    gs3.Add(new XAttribute("name", "GlobalModalOfferOpenStandalone"));
-                    gs3.Add(new XAttribute("value", (vm.EcoSpace as DefaultEcoSpace).GlobalModalOfferOpenStandalone));
-                    _xml.Root.Add(gs3);
+                    var gsModalOfferOpenStandalone = new XElement("gs");
+                    gsModalOfferOpenStandalone.Add(new XAttribute("name", "GlobalModalOfferOpenStandalone"));
+                    gsModalOfferOpenStandalone.Add(new XAttribute("value", (vm.EcoSpace as DefaultEcoSpace).GlobalModalOfferOpenStandalone));
+                    _xml.Root.Add(gsModalOfferOpenStandalone);
 
-                    bool exsear = true;
+                    bool showImport = true;
                     if((vm.EcoSpace as DefaultEcoSpace).GlobalSeekerGridShowImportOnlyONTV)
                     {
-                        exsear = vm.TaggedValues.ValueForTagBoolean("GlobalSeekerGridShowImport",false);
+                        showImport = vm.TaggedValues.ValueForTagBoolean("GlobalSeekerGridShowImport",false);
                     }
-                    var gsExpotSearched = new XElement("gs");
-                    gsExpotSearched.Add(new XAttribute("name", "GlobalSeekerGridShowImport"));
-                    gsExpotSearched.Add(new XAttribute("value", exsear));
-                    _xml.Root.Add(gsExpotSearched);
+                    var gsSeekerGridShowImport = new XElement("gs");
+                    gsSeekerGridShowImport.Add(new XAttribute("name", "GlobalSeekerGridShowImport"));
+                    gsSeekerGridShowImport.Add(new XAttribute("value", showImport));
+                    _xml.Root.Add(gsSeekerGridShowImport);
                 }
             }
-            _xml.Root.Add(gs);
+            _xml.Root.Add(gsTurnkeyTimeout);
         }
 
         private void AddTaggedValues(ITaggedValueCollection tvs, XElement c)

@@ -53,8 +53,7 @@ namespace StreamingAppGenericAPIAndControllers
                     if (VMClassId.StartsWith("MAINMENU"))
                     {
                         mainmenuname = VMClassId.Split(';')[1];
-                        var sapp = streamingApp;
-                        var mainMenuVMClassId = sapp.GetVMClassIdForMAINMENUAction(mainmenuname, out VMClassName);
+                        var mainMenuVMClassId = streamingApp.GetVMClassIdForMAINMENUAction(mainmenuname, out VMClassName);
                         ismainmenu = true;
                     }
 
@@ -104,23 +103,23 @@ namespace StreamingAppGenericAPIAndControllers
                 if (_hasSysSingleton == null && streamingApp.EcoSpace != null)
                 {
                     action = "Check SysSingleton existence";
-                    var ic = streamingApp.EcoSpace.TypeSystem.AllClasses.GetItemByName("SysSingleton");
-                    var ic2 = streamingApp.EcoSpace.TypeSystem.AllClasses.GetItemByName("SysCookie");
-                    _hasSysSingleton = ic != null;
-                    if (ic != null)
+                    var sysSingletonClass = streamingApp.EcoSpace.TypeSystem.AllClasses.GetItemByName("SysSingleton");
+                    var sysCookieClass = streamingApp.EcoSpace.TypeSystem.AllClasses.GetItemByName("SysCookie");
+                    _hasSysSingleton = sysSingletonClass != null;
+                    if (sysSingletonClass != null)
                     {
                         action = "Check SysSingleton-properties existence";
-                        _hasClientIPProperty = ic.AllStructuralFeatures.GetItemByName("ClientIp") is Eco.UmlRt.IAttribute;
-                        _hasSystemTypeProperty = ic.AllStructuralFeatures.GetItemByName("SystemType") is Eco.UmlRt.IAttribute;
-                        _hasUserAgentProperty = ic.AllStructuralFeatures.GetItemByName("UserAgent") is Eco.UmlRt.IAttribute;
-                        var setm = ic.AllMethods.GetItemByName("SetLeftMenuShow");
+                        _hasClientIPProperty = sysSingletonClass.AllStructuralFeatures.GetItemByName("ClientIp") is Eco.UmlRt.IAttribute;
+                        _hasSystemTypeProperty = sysSingletonClass.AllStructuralFeatures.GetItemByName("SystemType") is Eco.UmlRt.IAttribute;
+                        _hasUserAgentProperty = sysSingletonClass.AllStructuralFeatures.GetItemByName("UserAgent") is Eco.UmlRt.IAttribute;
+                        var setm = sysSingletonClass.AllMethods.GetItemByName("SetLeftMenuShow");
                         if (setm != null)
                         {
                             // HasSetAndGetLeftMenuShow is set only when SetLeftMenuShow(bool,
                             // string) and GetLeftMenuShow(string) both exist.
                             if (setm.Parameters.Count == 2 && setm.Parameters[0].Type.ObjectType == typeof(bool) && setm.Parameters[1].Type.ObjectType == typeof(string))
                             {
-                                var getm = ic.AllMethods.GetItemByName("GetLeftMenuShow");
+                                var getm = sysSingletonClass.AllMethods.GetItemByName("GetLeftMenuShow");
                                 if (getm != null && getm.Parameters.Count == 1 && getm.Parameters[0].Type.ObjectType == typeof(string))
                                 {
                                     HasSetAndGetLeftMenuShow = true;
@@ -128,17 +127,17 @@ namespace StreamingAppGenericAPIAndControllers
                             }
                         }
                     }
-                    if (ic2 != null)
+                    if (sysCookieClass != null)
                     {
                         // SysCookie is used only if it is transient. A persistent SysCookie class
                         // is logged and ignored.
-                        _hasSysCookiesNameAndValue = !ic2.Persistent;
+                        _hasSysCookiesNameAndValue = !sysCookieClass.Persistent;
                         if (!_hasSysCookiesNameAndValue)
                             Common.CentralLogging("SysCookie found but not used - MUST BE TRANSIENT");
                         // This needs SysSingleton to exist.
-                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic != null && ic.AllStructuralFeatures.GetItemByName("SysCookies") is Eco.UmlRt.IAssociationEnd;
-                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic2.AllStructuralFeatures.GetItemByName("Name") is Eco.UmlRt.IAttribute;
-                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && ic2.AllStructuralFeatures.GetItemByName("Value") is Eco.UmlRt.IAttribute;
+                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && sysSingletonClass != null && sysSingletonClass.AllStructuralFeatures.GetItemByName("SysCookies") is Eco.UmlRt.IAssociationEnd;
+                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && sysCookieClass.AllStructuralFeatures.GetItemByName("Name") is Eco.UmlRt.IAttribute;
+                        _hasSysCookiesNameAndValue = _hasSysCookiesNameAndValue && sysCookieClass.AllStructuralFeatures.GetItemByName("Value") is Eco.UmlRt.IAttribute;
                         if (_hasSysCookiesNameAndValue)
                             Common.CentralLogging("SysCookie found will be used");
                     }
@@ -153,8 +152,7 @@ namespace StreamingAppGenericAPIAndControllers
                     if (_hasSystemTypeProperty)
                     {
                         action = "SystemType";
-                        string fs = "TurnkeyNetCore";
-                        streamingApp.EcoSpace.GetOclService().Evaluate("SysSingleton.oclSingleton.SystemType").AsObject = fs;
+                        streamingApp.EcoSpace.GetOclService().Evaluate("SysSingleton.oclSingleton.SystemType").AsObject = "TurnkeyNetCore";
                     }
                     // Despite its name, the dictionary is filled with all request headers, not
                     // just cookies. A header with several values is joined into one string.
@@ -169,7 +167,7 @@ namespace StreamingAppGenericAPIAndControllers
                         {
                             foreach (var cookie in this.HttpContext.Request.Headers)
                             {
-                                cookiesDict.Add(cookie.Key, (string)cookie.Value);
+                                cookiesDict.Add(cookie.Key, cookie.Value);
                             }
                         }
                         if (_hasUserAgentProperty)

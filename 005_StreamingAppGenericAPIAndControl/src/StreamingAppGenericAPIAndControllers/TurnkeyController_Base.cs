@@ -193,12 +193,12 @@ namespace StreamingAppGenericAPIAndControllers
 
                         if (TurnKeyEcoSpaceCreator.CopyAssetsTKOnStart)
                         {
-                            var appName = MapPathService.GetDataDirectory();
-                            TurnkeySettingFromFile.CleanTurnkeySiteFromAllExtras(appName);
+                            var dataDirectory = MapPathService.GetDataDirectory();
+                            TurnkeySettingFromFile.CleanTurnkeySiteFromAllExtras(dataDirectory);
                             Common.MirrorFilesFrom(assetstkpath,
-                                appName + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar, out lines);
+                                dataDirectory + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar, out lines);
                             ModlrRunStuff.AssetsTK_UsedFromFolder = assetstkpath;
-                            ModlrRunStuff.AssetsTK_UsedToFolder = appName + Path.DirectorySeparatorChar
+                            ModlrRunStuff.AssetsTK_UsedToFolder = dataDirectory + Path.DirectorySeparatorChar
                                                                       + ".." + Path.DirectorySeparatorChar;
                         }
                     }
@@ -334,21 +334,21 @@ namespace StreamingAppGenericAPIAndControllers
 
         protected override void AfterEcoSpaceEnsured()
         {
-            string oldthreadculture = "";
+            string sessionId = "";
 
             ViewBag.Version = TurnKeyEcoSpaceCreator.BuildDate();
             ViewBag.MicroLayout = false;
             ViewBag.MicroLayout = (bool)Eco.MVC.SessionVarsHandler.GetSessionValue(HttpContext.Session, "MDrivenDesignerBuiltIn", typeof(bool));
-            oldthreadculture = HttpContext.Session.Id;
+            sessionId = HttpContext.Session.Id;
 
             base.AfterEcoSpaceEnsured();
             if (User != null && User.Identity != null && User.Identity.IsAuthenticated)
             {
-                (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).InstallCurrentUser(User.Identity.Name, oldthreadculture);
+                (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).InstallCurrentUser(User.Identity.Name, sessionId);
             }
             else
             {
-                (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).InstallCurrentUser(null, oldthreadculture);
+                (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).InstallCurrentUser(null, sessionId);
             }
 
             _ = (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace.GetEcoService<IMDrivenMiscSettings>().GlobalToolbarMode;
@@ -356,7 +356,7 @@ namespace StreamingAppGenericAPIAndControllers
             lock (_globalStaticInitOnceLock)
             if (GlobalStaticInitOnce != null)
             {
-                GlobalStaticInitOnce.Invoke((IEcoServiceProvider)(EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);
+                GlobalStaticInitOnce.Invoke((EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace);
                 GlobalStaticInitOnce = null;
             }
         }
@@ -521,16 +521,14 @@ namespace StreamingAppGenericAPIAndControllers
 
         private string GetMetaInfoFor(string view)
         {
-            var vmc = EcoSpace.GetType();
+            var ecoSpaceType = EcoSpace.GetType();
 
-            if (ViewModelDefinitionsInApplication.HasViewModel(view, vmc))
+            if (ViewModelDefinitionsInApplication.HasViewModel(view, ecoSpaceType))
             {
-                var vm = ViewModelDefinitionsInApplication.ViewModelFromName(view, vmc);
+                var vm = ViewModelDefinitionsInApplication.ViewModelFromName(view, ecoSpaceType);
                 var visitor = new MetaDataUICreator(vm);
                 vm.Iterate(visitor, visitor, "", EcoSpace.GetType(), EcoSpace, null, EcoSpace, false);
-                var cont = visitor.GetAsXml().ToString(SaveOptions.None);
-
-                return cont;
+                return visitor.GetAsXml().ToString(SaveOptions.None);
             }
 
             return "<root/>";
@@ -661,7 +659,7 @@ namespace StreamingAppGenericAPIAndControllers
             //add the original url too
             var rawUrl = Request.GetDisplayUrl();
             var found = false;
-            foreach (IExternalVariable ex in (IExternalVariableList)externalVars)
+            foreach (IExternalVariable ex in externalVars)
             {
                 if (ex.Name == "RawURL")
                 {
@@ -685,7 +683,7 @@ namespace StreamingAppGenericAPIAndControllers
 
             if (Misc.IsThisNotExplicitMVCNav(view, EcoSpace) && view != "AccessDenied")
             {
-                ((EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace).GetEcoService<IAsyncSupportService>()
+                (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).EcoSpace.GetEcoService<IAsyncSupportService>()
                     .PerformTaskAsyncWaitUntilFinished(() =>
                     {
                         var vm = GetOnlineVMClass(view, id);
@@ -695,7 +693,7 @@ namespace StreamingAppGenericAPIAndControllers
                             string displayurl = Misc.GetAngularOrBlazorUrlPart(EcoSpace) + "/" + view + "/" + id;
 
                             System.Diagnostics.Debug.Print("Redirect to " + displayurl);
-                            ((EcoSpaceWrapper as TurnKeyEcoSpaceWrapper)).ReserveForSessionUntil = DateTime.Now.AddSeconds(30);
+                            (EcoSpaceWrapper as TurnKeyEcoSpaceWrapper).ReserveForSessionUntil = DateTime.Now.AddSeconds(30);
                                 //Make sure it cant be reused by others
                             res = new RedirectResult("~/" + displayurl); //Target the blazor
                         }
@@ -766,11 +764,9 @@ namespace StreamingAppGenericAPIAndControllers
             var vmrt = ViewModelDefinitionsInApplication.ViewModelFromName(name, EcoSpace.GetType());
             if (vmrt != null)
             {
-                var eclass = vmrt.GetRootTaggedValues();
+                var rootTaggedValues = vmrt.GetRootTaggedValues();
 
-                var ng = string.Equals(eclass.TaggedValues.ValueForTag("UseAngularJSComponents", "false"), bool.TrueString, StringComparison.InvariantCultureIgnoreCase);
-
-                return ng;
+                return string.Equals(rootTaggedValues.TaggedValues.ValueForTag("UseAngularJSComponents", "false"), bool.TrueString, StringComparison.InvariantCultureIgnoreCase);
 
 
             }
@@ -866,20 +862,20 @@ namespace StreamingAppGenericAPIAndControllers
         {
             if (!IsAppStartedTimeConsumingStartUpWorkDoneSemaphoreDoneAlready())
             {
-                var serverIsStillStarting = MapPathService.MapPath("Views/Turnkey/StartupViewTemplate.htm");
+                var startupTemplatePath = MapPathService.MapPath("Views/Turnkey/StartupViewTemplate.htm");
 
                 if (System.IO.File.Exists(
                     MapPathService.MapPath("Views/EXT_OverridePages/StartupViewTemplate_AppOverride.htm")))
-                    serverIsStillStarting =
+                    startupTemplatePath =
                         MapPathService.MapPath("Views/EXT_OverridePages/StartupViewTemplate_AppOverride.htm");
 
                 var unencoded = System.Web.HttpUtility.UrlDecode(redirectUrl) ?? "";
                 if (unencoded.Length > 2 && unencoded.StartsWith("/"))
                     unencoded = unencoded.Substring(1, unencoded.Length - 1);
-                var redUrl = System.IO.File.ReadAllText(serverIsStillStarting)
+                var startupPage = System.IO.File.ReadAllText(startupTemplatePath)
                     .Replace("###BASEURL###", Common.GetApplicationServerUrl()).Replace("###GOALURL###", EscapeGoalUrlForPage(unencoded));
 
-                return Content(redUrl, "text/html");
+                return Content(startupPage, "text/html");
             }
             else
             {
@@ -1039,11 +1035,11 @@ namespace StreamingAppGenericAPIAndControllers
             {
                 _InitiatedChecksum = es.TypeSystem.CheckSum;
 
-                var sysu = es.GetTypeSystemService().TypeSystem.GetClassifierByName("SysSingleton") as Eco.UmlRt.IClass;
-                var user2 = es.GetTypeSystemService().TypeSystem.GetClassifierByName("SysUser") as Eco.UmlRt.IClass;
-                if (sysu != null && user2 != null)
+                var sysSingletonClass = es.GetTypeSystemService().TypeSystem.GetClassifierByName("SysSingleton") as Eco.UmlRt.IClass;
+                var sysUserClass = es.GetTypeSystemService().TypeSystem.GetClassifierByName("SysUser") as Eco.UmlRt.IClass;
+                if (sysSingletonClass != null && sysUserClass != null)
                 {
-                    if (!string.IsNullOrEmpty(user2.DefaultStringRepresentation))
+                    if (!string.IsNullOrEmpty(sysUserClass.DefaultStringRepresentation))
                     {
                         _botherToTryAndGetUserAsDefaultStringRep = true;
                     }

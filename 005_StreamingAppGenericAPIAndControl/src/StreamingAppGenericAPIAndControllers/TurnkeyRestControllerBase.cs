@@ -248,15 +248,15 @@ namespace StreamingAppGenericAPIAndControllers {
 		ActionResult GetJsonFromVm(VMClass onlinevm) {
 			// A RawJSon member is returned verbatim instead of serializing the view; any other
 			// member type under that name throws.
-			if(!onlinevm.TryGetValue("RawJSon", out var test)) {
+			if(!onlinevm.TryGetValue("RawJSon", out var rawJsonMember)) {
 				var vm = ReduceToOnlyDictionary(onlinevm);
 				var jsonString = JsonConvert.SerializeObject(vm, Formatting.Indented,
 					new JsonSerializerSettings {TypeNameHandling = TypeNameHandling.None, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple});
 				return Content(jsonString);
 			}
 			else {
-				if(test is VMNativeTypeAttribute) {
-					return Content(((VMNativeTypeAttribute)test).Value.ToString());
+				if(rawJsonMember is VMNativeTypeAttribute) {
+					return Content(((VMNativeTypeAttribute)rawJsonMember).Value.ToString());
 				}
 			}
 

@@ -265,25 +265,25 @@ namespace StreamingAppGenericAPIAndControllers
     /// </summary>
     private static void AddFileToAppWideIncludes(string fn, string folder)
     {
-      string stream;
+      string content;
       using (System.IO.FileStream reader = System.IO.File.OpenRead(fn))
       {
         using (var sr = new System.IO.StreamReader(reader, System.Text.Encoding.UTF8))
         {
-          stream = sr.ReadToEnd();
-          _AppWideIncludes.Add("<!-- " + folder + "/appwideangularscriptincludes.html -->\r\n" + stream);
+          content = sr.ReadToEnd();
+          _AppWideIncludes.Add("<!-- " + folder + "/appwideangularscriptincludes.html -->\r\n" + content);
         }
       }
     }
     private static void AddFileToAppWideRazorIncludes(string fn, string folder)
     {
-      string stream;
+      string content;
       using (System.IO.FileStream reader = System.IO.File.OpenRead(fn))
       {
         using (var sr = new System.IO.StreamReader(reader, System.Text.Encoding.UTF8))
         {
-          stream = sr.ReadToEnd();
-          _AppWideRazorIncludes.Add("<!-- " + folder + "/appwiderazorscriptincludes.html -->\r\n" + stream);
+          content = sr.ReadToEnd();
+          _AppWideRazorIncludes.Add("<!-- " + folder + "/appwiderazorscriptincludes.html -->\r\n" + content);
         }
       }
     }
@@ -641,8 +641,8 @@ namespace StreamingAppGenericAPIAndControllers
     {
       // Only the tag value "True", in any letter case, hides the sidebar; a missing tag or any
       // other value gives "onscreen".
-      var no = string.Equals(htmlhelper.ViewData.Model.ViewModelClass.TaggedValues.ValueForTag("HideSidebar", ""), "True", StringComparison.InvariantCultureIgnoreCase);
-      if (no) return new Microsoft.AspNetCore.Html.HtmlString("offscreen");
+      var hideSidebar = string.Equals(htmlhelper.ViewData.Model.ViewModelClass.TaggedValues.ValueForTag("HideSidebar", ""), "True", StringComparison.InvariantCultureIgnoreCase);
+      if (hideSidebar) return new Microsoft.AspNetCore.Html.HtmlString("offscreen");
       return new Microsoft.AspNetCore.Html.HtmlString("onscreen");
     }
 
@@ -793,11 +793,11 @@ namespace StreamingAppGenericAPIAndControllers
       while (retry)
       {
         retry = false;
-        int indexofdoublequote = searchend < 0 ? -1 : line.LastIndexOf(endingwith, searchend);
-        if ((indexofdoublequote > -1))
+        int indexofending = searchend < 0 ? -1 : line.LastIndexOf(endingwith, searchend);
+        if ((indexofending > -1))
         {
-          int indexofendsearch = indexofdoublequote + endingwith.Length;
-          int itertriggerpoint = indexofdoublequote - 1;
+          int indexofendsearch = indexofending + endingwith.Length;
+          int itertriggerpoint = indexofending - 1;
           while (!(itertriggerpoint < 0))
           {
             if (line[itertriggerpoint] == '%')
@@ -818,12 +818,12 @@ namespace StreamingAppGenericAPIAndControllers
                 if (valpostag.StartsWith("%Import("))
                 {
                   var importfile = valpostag.Replace("%Import(", "").Replace(").control%", "");
-                  System.Uri url3 = new System.Uri(importfile);
-                  System.Net.WebClient myWebClient3 = new System.Net.WebClient();
+                  System.Uri url = new System.Uri(importfile);
+                  System.Net.WebClient webClient = new System.Net.WebClient();
                   try
                   {
-                    string dlres3 = myWebClient3.DownloadString(url3);
-                    line = line.Replace(valpostag, dlres3);
+                    string downloaded = webClient.DownloadString(url);
+                    line = line.Replace(valpostag, downloaded);
                     retry = true;
                   }
                   catch (Exception)

@@ -198,10 +198,10 @@ namespace TurnKeyEcoSpaceWithModelFromServer
 						if (response.IsSuccessStatusCode)
 						{
 							var responseContent = response.Content.ReadAsStringAsync().Result;
-							var temp = JObject.Parse(responseContent);
+							var tokenJson = JObject.Parse(responseContent);
 			
-							string atok = temp["access_token"].Value<string>();
-							var rtok = temp["refresh_token"]?.Value<string>() ?? refreshToken;
+							string atok = tokenJson["access_token"].Value<string>();
+							var rtok = tokenJson["refresh_token"]?.Value<string>() ?? refreshToken;
 
 							result="no tokens";
 							// A response without a new refresh token keeps the old one.
