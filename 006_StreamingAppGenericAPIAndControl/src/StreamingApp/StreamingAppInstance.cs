@@ -525,7 +525,7 @@ namespace StreamingApp
 
 			// With the default of 10 minutes, the two cut-offs are 10 and 20 minutes before now.
 			var olderThanLimit = DateTime.Now.AddMinutes(-NumberOfMinutesBeforeConsideringStale);
-			var olderThanLimitxtwo = DateTime.Now.AddMinutes(-2 * NumberOfMinutesBeforeConsideringStale);
+			var olderThanTwiceTheLimit = DateTime.Now.AddMinutes(-2 * NumberOfMinutesBeforeConsideringStale);
 			_StreamingAppInstancesLock.EnterUpgradeableReadLock();
 			try
 			{
@@ -565,7 +565,7 @@ namespace StreamingApp
 
 							{
 								// pruning cold ess
-								if (PruneEcospaces && sapp._CreationTime < olderThanLimitxtwo)
+								if (PruneEcospaces && sapp._CreationTime < olderThanTwiceTheLimit)
 									killorigin.Add(sapp);
 							}
 						}
@@ -1421,7 +1421,7 @@ namespace StreamingApp
 
 			if (mmitem is GlobalActionRuntime g)
 			{
-				var mem = _esWrapper.EcoSpace.GetEcoService<IGlobalActionAndAccessGroupService>().GetGlobalActionRuntimeResultMemory((GlobalActionRuntime)mmitem);
+				var mem = _esWrapper.EcoSpace.GetEcoService<IGlobalActionAndAccessGroupService>().GetGlobalActionRuntimeResultMemory(g);
 				bool ensuredEnable = false;
 				// IsEnabled is read on the eco space's async thread, and this call waits for the
 				// result.

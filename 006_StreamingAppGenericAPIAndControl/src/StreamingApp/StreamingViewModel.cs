@@ -3524,7 +3524,7 @@ namespace StreamingApp
             if (teav != null)
             {
                 // existingvalue is a broken utf8 bytearray, useless except the first bit that contains the filename
-                string newCreatedFileX = teav.Owner.Name + "." + teav.Name + Guid.NewGuid().ToString() + ".blob";
+                string blobFileName = teav.Owner.Name + "." + teav.Name + Guid.NewGuid().ToString() + ".blob";
                 string dummyContentType = "";
                 var existingvalue = GetVMImage(vmclassid, col, out var dummy, ref dummyContentType);
                 // A short existing value that starts with "Owner.Attribute" is taken as an earlier
@@ -3535,16 +3535,16 @@ namespace StreamingApp
                     var existingstring = Encoding.UTF8.GetString(existingvalue);
                     if (existingstring != null && existingstring.StartsWith(teav.Owner.Name + "." + teav.Name))
                     {
-                        newCreatedFileX = existingstring; // we can reuse the value since it is unique
+                        blobFileName = existingstring; // we can reuse the value since it is unique
                     }
                 }
-                string outwholepath = GetPathInBlobStorage(pathToSimpleBlobStorage, newCreatedFileX);
+                string outwholepath = GetPathInBlobStorage(pathToSimpleBlobStorage, blobFileName);
                 if (File.Exists(outwholepath))
                     File.Delete(outwholepath);
                 // The uploaded temp file is moved, not copied. The returned bytes are the UTF-8
                 // reference stored in the attribute.
                 File.Move(inputfilename,outwholepath);
-                return Encoding.UTF8.GetBytes(newCreatedFileX);
+                return Encoding.UTF8.GetBytes(blobFileName);
             }
             return null;
         }
@@ -3858,10 +3858,10 @@ namespace StreamingApp
                                                         (ivar.Element as IObjectList).Clear();
                                                         foreach (var item in i.Elements())
                                                         {
-                                                            string aValue2 = item.Attribute("id")?.Value;
-                                                            if (!string.IsNullOrEmpty(aValue2))
+                                                            string itemId = item.Attribute("id")?.Value;
+                                                            if (!string.IsNullOrEmpty(itemId))
                                                             {
-                                                                var assignedo = _esWrapper.EcoSpace.ExternalIds.ObjectForId(aValue2);
+                                                                var assignedo = _esWrapper.EcoSpace.ExternalIds.ObjectForId(itemId);
                                                                 (ivar.Element as IObjectList).Add(assignedo);
                                                             }
                                                         }

@@ -177,16 +177,16 @@ namespace StreamingAppGenericAPIAndControllers
                 // column list. Only plain value columns become grid cells.
                 if (!vcol.IsAction && vcol.DetailAssociation == null && vcol.PickListForColumn == null)
                 {
-                    XElement el2 = new XElement("control");
+                    XElement cell = new XElement("control");
                     // Grid cells carry only type, name, label and grid colspan, with no owner,
                     // position or row span like DoControl adds.
-                    el2.Add(new XAttribute("type", GetTypestringFromCol(vcol)));
-                    el2.Add(new XAttribute("name", vcol.RuntimeName));
-                    el2.Add(new XAttribute("label", vcol.PresentationString));
-                    el2.Add(new XAttribute("colspan", vcol.ColSpanWhenInGrid));
+                    cell.Add(new XAttribute("type", GetTypestringFromCol(vcol)));
+                    cell.Add(new XAttribute("name", vcol.RuntimeName));
+                    cell.Add(new XAttribute("label", vcol.PresentationString));
+                    cell.Add(new XAttribute("colspan", vcol.ColSpanWhenInGrid));
 
-                    el.Add(el2);
-                    AddTaggedValues(vcol.TaggedValues, el2);
+                    el.Add(cell);
+                    AddTaggedValues(vcol.TaggedValues, cell);
                 }
             }
         }
@@ -225,9 +225,9 @@ namespace StreamingAppGenericAPIAndControllers
             int globalsetting_TurnkeyTimeoutMinutes =
                 TurnkeySettingFromFile.TurnKeySetting_TurnkeyTimeoutMinutes;
 
-            XElement gs = new XElement("gs");
-            gs.Add(new XAttribute("name", "TurnkeyTimeoutMinutes"));
-            gs.Add(new XAttribute("value", globalsetting_TurnkeyTimeoutMinutes));
+            XElement gsTurnkeyTimeout = new XElement("gs");
+            gsTurnkeyTimeout.Add(new XAttribute("name", "TurnkeyTimeoutMinutes"));
+            gsTurnkeyTimeout.Add(new XAttribute("value", globalsetting_TurnkeyTimeoutMinutes));
 
             //now the MDriven specific, IMDrivenMiscSettings
 
@@ -237,48 +237,48 @@ namespace StreamingAppGenericAPIAndControllers
             if (mDrivenMiscSettings != null)
             {
                 //GlobalCenteredPopUp
-                XElement gs2 = new XElement("gs");
-                gs2.Add(new XAttribute("name", "GlobalCenteredPopUp"));
-                gs2.Add(new XAttribute("value", mDrivenMiscSettings.GlobalCenteredPopUp));
-                _xml.Root.Add(gs2);
+                XElement gsCenteredPopUp = new XElement("gs");
+                gsCenteredPopUp.Add(new XAttribute("name", "GlobalCenteredPopUp"));
+                gsCenteredPopUp.Add(new XAttribute("value", mDrivenMiscSettings.GlobalCenteredPopUp));
+                _xml.Root.Add(gsCenteredPopUp);
 
                 //GlobalNavigateOnDoubleClickWithoutMenu
-                XElement gs3 = new XElement("gs");
-                gs3.Add(new XAttribute("name", "GlobalNavigateOnDoubleClickWithoutMenu"));
-                gs3.Add(new XAttribute("value", mDrivenMiscSettings.GlobalNavigateOnDoubleClickWithoutMenu));
-                _xml.Root.Add(gs3);
+                XElement gsNavigateOnDoubleClick = new XElement("gs");
+                gsNavigateOnDoubleClick.Add(new XAttribute("name", "GlobalNavigateOnDoubleClickWithoutMenu"));
+                gsNavigateOnDoubleClick.Add(new XAttribute("value", mDrivenMiscSettings.GlobalNavigateOnDoubleClickWithoutMenu));
+                _xml.Root.Add(gsNavigateOnDoubleClick);
 
                 //GlobalReadOnlyModeUseSaveAndLock
-                XElement gs4 = new XElement("gs");
-                gs4.Add(new XAttribute("name", "GlobalReadOnlyModeUseSaveAndLock"));
-                gs4.Add(new XAttribute("value", mDrivenMiscSettings.GlobalReadOnlyModeUseSaveAndLock));
-                _xml.Root.Add(gs4);
+                XElement gsReadOnlyModeUseSaveAndLock = new XElement("gs");
+                gsReadOnlyModeUseSaveAndLock.Add(new XAttribute("name", "GlobalReadOnlyModeUseSaveAndLock"));
+                gsReadOnlyModeUseSaveAndLock.Add(new XAttribute("value", mDrivenMiscSettings.GlobalReadOnlyModeUseSaveAndLock));
+                _xml.Root.Add(gsReadOnlyModeUseSaveAndLock);
 
                 //GlobalModalOfferOpenStandalone  	
                 if (vm.EcoSpace is DefaultEcoSpace)
                 {
-                    XElement gs5 = new XElement("gs");
-                    gs5.Add(new XAttribute("name", "GlobalModalOfferOpenStandalone"));
-                    gs5.Add(new XAttribute("value", ((DefaultEcoSpace)vm.EcoSpace).GlobalModalOfferOpenStandalone));
-                    _xml.Root.Add(gs5);
+                    XElement gsModalOfferOpenStandalone = new XElement("gs");
+                    gsModalOfferOpenStandalone.Add(new XAttribute("name", "GlobalModalOfferOpenStandalone"));
+                    gsModalOfferOpenStandalone.Add(new XAttribute("value", ((DefaultEcoSpace)vm.EcoSpace).GlobalModalOfferOpenStandalone));
+                    _xml.Root.Add(gsModalOfferOpenStandalone);
 
                     //GlobalSeekerGridShowImport
-                    bool value = true;
+                    bool showImport = true;
                     if (((DefaultEcoSpace)vm.EcoSpace).GlobalSeekerGridShowImportOnlyONTV)
                     {
-                        value = vm.TaggedValues.ValueForTagBoolean("GlobalSeekerGridShowImport", false);
+                        showImport = vm.TaggedValues.ValueForTagBoolean("GlobalSeekerGridShowImport", false);
                     }
 
-                    XElement gs6 = new XElement("gs");
-                    gs6.Add(new XAttribute("name", "GlobalSeekerGridShowImport"));
-                    gs6.Add(new XAttribute("value", value));
-                    _xml.Root.Add(gs6);
+                    XElement gsSeekerGridShowImport = new XElement("gs");
+                    gsSeekerGridShowImport.Add(new XAttribute("name", "GlobalSeekerGridShowImport"));
+                    gsSeekerGridShowImport.Add(new XAttribute("value", showImport));
+                    _xml.Root.Add(gsSeekerGridShowImport);
                 }
             }
 
             // The timeout setting is appended after the optional settings, so it ends up last
             // among the gs elements.
-            _xml.Root.Add(gs);
+            _xml.Root.Add(gsTurnkeyTimeout);
         }
 
         private void AddTaggedValues(Eco.UmlRt.ITaggedValueCollection tvs, XElement c)

@@ -353,10 +353,10 @@ namespace StreamingAppGenericAPIAndControllers
 				{
 					// The folder match ignores case, but the file name keeps the original casing
 					// from the override name.
-					var fn2 = _ComponentsExisting[e.OverrideFileName.ToLower()] + "/" + e.OverrideFileName + ".cshtml";
-					if (File.Exists(fn2))
+					var componentFile = _ComponentsExisting[e.OverrideFileName.ToLower()] + "/" + e.OverrideFileName + ".cshtml";
+					if (File.Exists(componentFile))
 					{
-						e.ResultingOverrideHTML = File.ReadAllText(fn2, Encoding.UTF8);
+						e.ResultingOverrideHTML = File.ReadAllText(componentFile, Encoding.UTF8);
 						e.RenderDefaultControl = false;
 					}
 				}

@@ -10,13 +10,12 @@ namespace TurnKeyEcoSpaceWithModelFromServer
 		/// </summary>
 		public static System.String LookupValue(Eco.Handles.EcoSpace es)
 		{
-			var value1 = es.TypeSystem.AllClasses.GetItemByName("SysSingleton");
-			if (value1 != null) {
-				var value2 = value1.AllStructuralFeatures.GetItemByName("AccountOverride");
-				if (value2 != null) {
-					var value = @"SysSingleton.oclSingleton.AccountOverride";
+			var sysSingletonClass = es.TypeSystem.AllClasses.GetItemByName("SysSingleton");
+			if (sysSingletonClass != null) {
+				var accountOverride = sysSingletonClass.AllStructuralFeatures.GetItemByName("AccountOverride");
+				if (accountOverride != null) {
 					var ocl = es.GetEcoService<Eco.Services.IOclService>();
-					return ocl.Evaluate(value).GetValue<System.String>();
+					return ocl.Evaluate(@"SysSingleton.oclSingleton.AccountOverride").GetValue<System.String>();
 				}
 			}
 			return "";

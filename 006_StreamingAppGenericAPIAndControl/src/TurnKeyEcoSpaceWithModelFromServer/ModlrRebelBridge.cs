@@ -33,21 +33,21 @@ public class ModlrRebelBridge : IMDrivenRebelFileHandler {
   //This uses AngularControlRenderer - CSS grid also possible
   public string GetVMHtmlForDesign(EcoModelLayerSpace_WithDiagrams es, Span sp) {
     StringBuilder _sb = new StringBuilder();
-    string line1 = "";
-    var vm = ModlrRunStuff.SpanToViewModelRTCreator(sp, ref line1);
+    string roomname = "";
+    var vm = ModlrRunStuff.SpanToViewModelRTCreator(sp, ref roomname);
     ITypeSystemService tss;
     var typesystem = ModlrRunStuff.ModelToTypeSystem(es, "", out tss);
-    var sp1 = ModlrRunStuff.WrapTypeSystemServiceInSP(tss);
+    var serviceProvider = ModlrRunStuff.WrapTypeSystemServiceInSP(tss);
     var CSSRenderer = new AngularControlRenderer();
-    var onUI2 = new CSSGridViewUICreator(CSSRenderer, _sb, vm);
+    var uiCreator = new CSSGridViewUICreator(CSSRenderer, _sb, vm);
     // After rendering, the visited view model is scanned for columns without a display position.
     // The set for this span is cleared first, so it reflects only the latest render.
-    var vm2 = vm.Iterate(null, onUI2, "DesignInProgress", null, null, null, sp1);
+    var viewModel = vm.Iterate(null, uiCreator, "DesignInProgress", null, null, null, serviceProvider);
     // add all required columns with missing display pos to _dictForSpanColumnsWithoutDisplayPos
     if(!_dictForSpanColumnsWithoutDisplayPos.ContainsKey(sp))
       _dictForSpanColumnsWithoutDisplayPos.Add(sp, new HashSet<string>());
     _dictForSpanColumnsWithoutDisplayPos[sp].Clear();
-    foreach(var vmC in vm2.AllViewModelClasses.Values) {
+    foreach(var vmC in viewModel.AllViewModelClasses.Values) {
       // Admin classes are left out of the missing-position check.
       if(vmC.IsAdmin)
         continue;
